@@ -1,0 +1,17 @@
+using System;
+using System.Windows.Forms;
+
+namespace PrintShopServer {
+    static class Program {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main() {
+            Application.EnableVisualStyles();
+            // Must run before any window is created, so it comes before Application.Run.
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Main());
+        }
+    }
+}

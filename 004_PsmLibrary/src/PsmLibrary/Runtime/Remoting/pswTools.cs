@@ -1,0 +1,29 @@
+using PsmLibrary;
+
+namespace PsmLibrary.Runtime.Remoting
+{
+	internal abstract class pswTools
+	{
+        internal static string GetPswSoapUrl(string baseUrl)
+        {
+            return getPswBase(baseUrl) + CONSTANTS.CONST_PSCOM_templateService;
+        }
+
+        internal static string GetPswUploadUrl(string baseUrl, string uid, string pwd)
+        {
+            return getPswBase(baseUrl) + CONSTANTS.CONST_PSCOM_FileUpload + string.Format("?uid={0}&pwd={1}", uid, pwd);
+        }
+
+        private static string getPswBase(string baseUrl)
+        {
+            string tmp = baseUrl.Trim().Trim(new char[] { '/' });
+
+            if (!tmp.ToLower().StartsWith("http"))
+            {
+                tmp = "http://" + tmp;
+            }
+
+            return tmp;
+        }
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace PrintShopServer.Threading
+{
+	/// <summary>
+	/// First-come ticket lock: callers queue a Guid and wait until theirs is at the head; Unlock
+	/// removes the head.
+	/// </summary>
+	class LockManager
+	{
+		public Guid Lock()
+		{
+			Guid ticket = Guid.NewGuid();
+			try
+			{
+				bool waiting_in;
+				lock (this)
+				{
+					m_tickets.Enqueue(ticket);
+					// The caller gets in immediately only when its ticket is the only one in the
+					// queue.
+					waiting_in = ((Guid)m_tickets.Peek()) == ticket;
+				}
+
+				DateTime before1 = DateTime.Now;
+				while (!waiting_in)
+				{
+					TimeSpan UpTime1 = DateTime.Now - before1;
+					// After 60 seconds of waiting, all tickets are dropped, releasing every queued
+					// waiter and failing this caller.
+					if (UpTime1.TotalSeconds >= 60)
+					{
+						// deadlock:
+						m_tickets.Clear();
+						throw new Exception("Deadlock in either PrintShop Mail instances or PrintShop Web clients.");
+					}
+					Thread.Sleep(10);
+
+					lock (this)
+					{
+						// An empty queue, for example after a deadlock clear, also lets the waiter
+						// in.
+						waiting_in = m_tickets.Count == 0 || ((Guid)m_tickets.Peek()) == ticket;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				ticket = Guid.Empty;
+				throw ex;
+			}
+			return ticket;
+		}
+
+		public void Unlock(Guid ticket)
+		{
+			lock (this)
+			{
+				try
+				{
+					// Removes the head whether or not it matches ticket, and throws
+					// InvalidOperationException if the queue is empty.
+					Guid dequeueTicket = (Guid)m_tickets.Dequeue();
+					if (ticket == dequeueTicket)
+						return;
+				}
+				catch (Exception ex)
+				{
+					throw ex;
+				}
+			}
+		}
+
+		private Queue<Guid> m_tickets = new Queue<Guid>();
+	}
+}
