@@ -269,6 +269,24 @@ namespace PrintShopMail60
 		[DispId(1610743826)]
 		public virtual extern void SetJobOptions([In][MarshalAs(UnmanagedType.BStr)] string jobOptions);
 
+		[DispId(1610743827)]
+		public virtual extern bool HasDocument { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743828)]
+		public virtual extern string DocumentPath { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+		[DispId(1610743829)]
+		public virtual extern DateTime DocumentFileLastWriteTime { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743830)]
+		public virtual extern string DocumentSchemaVersion { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+		[DispId(1610743831)]
+		public virtual extern uint DongleID { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743832)]
+		public virtual extern string Versions { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
 		/// <summary>
 		/// The DispIds jump from 1610743826 to 1610743836 here, and again later. Those numbers come
 		/// from the COM type library and must not be renumbered to close the gaps.
@@ -294,6 +312,15 @@ namespace PrintShopMail60
 		[DispId(1610743840)]
 		public virtual extern bool PrintRecordRange([In] int recordFirst, [In] int recordLast);
 
+		[DispId(1610743841)]
+		public virtual extern int LastPageCount { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743842)]
+		public virtual extern int LastLayoutCount { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743843)]
+		public virtual extern int Copies { [MethodImpl(MethodImplOptions.InternalCall)] get; [MethodImpl(MethodImplOptions.InternalCall)] set; }
+
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		[DispId(1610743844)]
 		[return: MarshalAs(UnmanagedType.BStr)]
@@ -302,6 +329,8 @@ namespace PrintShopMail60
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		[DispId(1610743845)]
 		public virtual extern void SetJPEGQuality([In] int dpi, [In] int quality);
+
+		public virtual extern event IAutomatedPrintingEvents_ProgressEventHandler Progress;
 	}
 
 	/// <summary>
@@ -400,6 +429,24 @@ namespace PrintShopMail60
 		[DispId(1610743826)]
 		void SetJobOptions([In][MarshalAs(UnmanagedType.BStr)] string jobOptions);
 
+		[DispId(1610743827)]
+		bool HasDocument { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743828)]
+		string DocumentPath { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+		[DispId(1610743829)]
+		DateTime DocumentFileLastWriteTime { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743830)]
+		string DocumentSchemaVersion { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+		[DispId(1610743831)]
+		uint DongleID { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743832)]
+		string Versions { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
 		/// <summary>
 		/// The name is used exactly as the type library defines it. Only the argument's unit,
 		/// milliseconds, is given here.
@@ -424,6 +471,15 @@ namespace PrintShopMail60
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		[DispId(1610743840)]
 		bool PrintRecordRange([In] int recordFirst, [In] int recordLast);
+
+		[DispId(1610743841)]
+		int LastPageCount { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743842)]
+		int LastLayoutCount { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(1610743843)]
+		int Copies { [MethodImpl(MethodImplOptions.InternalCall)] get; [MethodImpl(MethodImplOptions.InternalCall)] set; }
 
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		[DispId(1610743844)]

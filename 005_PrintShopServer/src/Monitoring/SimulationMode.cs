@@ -9,6 +9,6 @@ namespace PrintShopServer.Monitoring
 		Requests = 0x01,
 		Results = 0x02,
 		RequestAndResults = 0x03,
-		ResultsCopy = 0x04,
+		Upload = 0x04,
 	}
 }

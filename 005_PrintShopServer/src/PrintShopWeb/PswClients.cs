@@ -288,7 +288,7 @@ namespace PrintShopServer.PrintShopWeb
                 }
                 else if (m_printing >= m_configuration.GetThreadCountMaxPrint())
                 {
-                    actionType = PrintShopServer.ActionType.Any & ~ActionType.Print;
+                    actionType = ~ActionType.Print;
                 }
 
                 addedClient.Start(actionType);

@@ -6,7 +6,7 @@ using System.IO;
 using System.Net;
 using System.Web;
 
-using Library;
+using static PrintShopServer.Library;
 
 namespace PrintShopServer.PrintShopWeb
 {
