@@ -63,7 +63,7 @@ namespace PrintShopServer
 
 		public string GetPrintShopWebURL()
 		{
-			return ((string)getStored("PrintShopWebURL", "http://localhost")).TrimEnd('/');
+			return ((string)getStored("PrintShopWebURL", "http://localhost:8088")).TrimEnd('/');
 		}
 
 		public string GetTemporaryFiles()

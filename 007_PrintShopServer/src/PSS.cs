@@ -1,6 +1,10 @@
 using System;
 using System.ServiceProcess;
 using System.IO;
+using System.Diagnostics;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
 
 using PrintShopServer.PrintShopWeb;
 
@@ -79,6 +83,9 @@ namespace PrintShopServer
 
                 // if the PrintShop Server did not start, throw an exception
                 if (!this.m_pswClients.Start()) throw new Exception();
+
+                // Publish the monitoring facade that RemotingClient reaches from other processes.
+                registerMonitor();
             }
             catch (Exception exc)
             {
@@ -110,6 +117,21 @@ namespace PrintShopServer
             {
                 Program.Log.WriteException("The PrintShop Server service encountered an error while shutting down", exc);
             }
+        }
+
+        private static IpcServerChannel s_monitorChannel;
+
+        /// <summary>
+        /// Registers the IPC server channel and the Monitor type at ipc://localhost:9355/Monitor.rem,
+        /// once a process.
+        /// </summary>
+        private static void registerMonitor()
+        {
+            if (s_monitorChannel != null) return;
+            s_monitorChannel = new IpcServerChannel("localhost:9355");
+            ChannelServices.RegisterChannel(s_monitorChannel, false);
+            RemotingConfiguration.RegisterWellKnownServiceType(typeof(Monitoring.Remoting.Monitor), "Monitor.rem", WellKnownObjectMode.Singleton);
+            Program.Log.Write("Monitoring is published at ipc://localhost:9355/Monitor.rem.", EventLogEntryType.Information, Monitoring.EventId.PSS_Ipc_Monitor);
         }
 
         /// <summary>

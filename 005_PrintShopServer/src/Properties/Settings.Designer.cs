@@ -16,7 +16,7 @@ namespace PrintShopServer.Properties {
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/soap_1_3/SAction.php")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost:8088/soap_1_3/SAction.php")]
         public string PssLibrary_PrintShopWeb_Action_actionService {
             get {
                 return ((string)(this["PssLibrary_PrintShopWeb_Action_actionService"]));

@@ -1,0 +1,66 @@
+#!/usr/bin/env bash
+# Builds, tests and runs the print server's parts here (Debian, dotnet SDK, Mono): see README.md.
+#   run.sh build-test          build everything, run all tests
+#   run.sh server-start [PORT] the portal stand-in on PORT (8088) and the service under mono-service
+#   run.sh server-stop         stop both
+#   run.sh manager             the service manager window
+#   run.sh example-multiup | example-cms | example-publish [PORT]
+# State of a run (event log, settings, portal folder, lock files) is kept in $PSS_RUN (/tmp/pss-run).
+set -euo pipefail
+top=$(cd "$(dirname "$0")/.." && pwd)
+RUN=${PSS_RUN:-/tmp/pss-run}
+mkdir -p "$RUN/eventlog" "$RUN/registry" "$RUN/portal"
+# Mono: backslash paths, a local event log, and the registry folder that holds the settings.
+export MONO_IOMAP=all MONO_EVENTLOG_TYPE="local:$RUN/eventlog" MONO_REGISTRY_PATH="$RUN/registry"
+
+# WinForms (the manager's window, and Application.DoEvents in the service) needs an X display.
+display() {
+	if [ -z "${DISPLAY:-}" ]; then
+		if [ ! -s "$RUN/display" ] || ! kill -0 "$(cat "$RUN/xvfb.pid" 2>/dev/null)" 2>/dev/null; then
+			rm -f "$RUN/display"
+			Xvfb -displayfd 3 -screen 0 1024x768x24 3>"$RUN/display" >/dev/null 2>&1 &
+			echo $! > "$RUN/xvfb.pid"
+			for _ in $(seq 50); do [ -s "$RUN/display" ] && break; sleep 0.1; done
+		fi
+		export DISPLAY=":$(cat "$RUN/display")"
+	fi
+}
+
+case "${1:-}" in
+build-test)
+	dotnet build "$top/PrintServer.sln" -v q -nologo
+	display
+	cd "$top/tests/bin/Debug"
+	mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe Tests.dll -noshadow -parallel none | tee "$RUN/xunit.out"
+	;;
+server-start)
+	port=${2:-8088}
+	display
+	mono "$top/stubs/Portal/bin/Debug/Portal.exe" "$port" "$RUN/portal" > "$RUN/portal.out" 2>&1 &
+	echo $! > "$RUN/portal.pid"
+	mono-service -l:"$RUN/pss.lock" -d:"$RUN" "$top/007_PrintShopServer/bin/Debug/PrintShopServer.exe"
+	echo "portal stand-in on http://localhost:$port/ (folder $RUN/portal), service lock $RUN/pss.lock, event log $RUN/eventlog"
+	;;
+server-stop)
+	[ -f "$RUN/pss.lock" ] && kill "$(cat "$RUN/pss.lock")" && while [ -f "$RUN/pss.lock" ]; do sleep 1; done
+	[ -f "$RUN/portal.pid" ] && kill "$(cat "$RUN/portal.pid")" 2>/dev/null && rm -f "$RUN/portal.pid"
+	[ -f "$RUN/xvfb.pid" ] && kill "$(cat "$RUN/xvfb.pid")" 2>/dev/null && rm -f "$RUN/xvfb.pid" "$RUN/display"
+	true
+	;;
+manager)
+	display
+	mono "$top/003_PrintShopServer/bin/Debug/PssManager.exe"
+	;;
+example-multiup)
+	mono "$top/examples/MultiUpExample/bin/Debug/MultiUpExample.exe"
+	;;
+example-cms)
+	mono "$top/examples/CmsExample/bin/Debug/CmsExample.exe"
+	;;
+example-publish)
+	mono "$top/examples/PublishExample/bin/Debug/PublishExample.exe" "http://localhost:${2:-8088}" "$RUN/portal"
+	;;
+*)
+	sed -n '2,8p' "$0"; exit 2
+	;;
+esac
