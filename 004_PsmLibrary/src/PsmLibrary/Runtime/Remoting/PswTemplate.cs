@@ -188,6 +188,8 @@ namespace PsmLibrary.Runtime.Remoting
 
         }
 
+        private delegate bool uploadDataAsync(string zipPath, string jsonParameterData);
+
         private void uploadDataCompleted(IAsyncResult ar)
         {
             uploadDataAsync ude = (uploadDataAsync)ar.AsyncState;
