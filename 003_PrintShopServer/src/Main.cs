@@ -775,7 +775,23 @@ namespace PrintShopServer {
 			}
 		}
 
+		/// <summary>
+		/// Marks each box that holds no whole number with the error icon and throws when there is
+		/// one, and enables Save and Reset while the boxes or the configuration hold changes that
+		/// are not stored.
+		/// </summary>
 		private void checkModified() {
+			bool modified = m_configuration.Modified
+				|| txtThreadCountMin.Text != m_configuration.GetThreadCountMin().ToString()
+				|| txtThreadCountMax.Text != m_configuration.GetThreadCountMax().ToString()
+				|| txtThreadTTL.Text != m_configuration.GetThreadTTL().ToString()
+				|| txtDocumentTTL.Text != m_configuration.GetDocumentTTL().ToString();
+			btnSave.Enabled = modified;
+			btnReset.Enabled = modified;
+
+			errorProvider1.Clear();
+			bool valid = checkInt(txtThreadCountMin) & checkInt(txtThreadCountMax) & checkInt(txtThreadTTL) & checkInt(txtDocumentTTL);
+			if (!valid) throw new FormatException(new Resources.LanguageManager(Resources.ResourceSource.Messages).GetString("InvalidIntegerValue"));
 		}
 
 		private void btnReset_Click(object sender, EventArgs e) {
