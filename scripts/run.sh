@@ -31,7 +31,13 @@ build-test)
 	dotnet build "$top/PrintServer.sln" -v q -nologo
 	display
 	cd "$top/tests/bin/Debug"
-	mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe Tests.dll -noshadow -parallel none | tee "$RUN/xunit.out"
+	rc=0
+	mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe Tests.dll -noshadow -parallel none | tee "$RUN/xunit.out" || rc=$?
+	# The runner's summary as one closing line.
+	sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$RUN/xunit.out" | tail -1 |
+		{ read -r total errors failed skipped && echo "$((total - errors - failed - skipped)) passed, $((errors + failed)) failed, $skipped skipped"; }
+	[ -f "$RUN/xvfb.pid" ] && kill "$(cat "$RUN/xvfb.pid")" 2>/dev/null && rm -f "$RUN/xvfb.pid" "$RUN/display"
+	exit $rc
 	;;
 server-start)
 	port=${2:-8088}
