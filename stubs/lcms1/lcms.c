@@ -5,6 +5,7 @@
  * Little CMS 1's GAMMATABLE, made here and turned into a version 2 tone curve for the gray profile.
  * The build compiles it to liblcms.so beside part.dll (see 001_part/part.csproj).
  */
+#define _GNU_SOURCE
 #include <dlfcn.h>
 #include <math.h>
 #include <stdio.h>
@@ -17,12 +18,13 @@ typedef struct { double x, y, Y; } cmsCIExyY;
 typedef struct { unsigned int Crc32; int Type; double Params[10]; } LCMSGAMMAPARAMS;
 typedef struct { LCMSGAMMAPARAMS Seed; int nEntries; WORD GammaTable[1]; } GAMMATABLE, *LPGAMMATABLE;
 
-/* A function of Little CMS 2. The library is opened with its own symbols, apart from these. */
+/* A function of Little CMS 2. The library is opened bound to its own symbols first, so that its
+ * calls among its functions never reach the version 1 functions of the same names here. */
 static void *lcms2(const char *name)
 {
 	static void *library;
 	void *function;
-	if (library == NULL && (library = dlopen("liblcms2.so.2", RTLD_NOW | RTLD_LOCAL)) == NULL) {
+	if (library == NULL && (library = dlopen("liblcms2.so.2", RTLD_NOW | RTLD_LOCAL | RTLD_DEEPBIND)) == NULL) {
 		fprintf(stderr, "lcms stand-in: %s\n", dlerror());
 		abort();
 	}
