@@ -32,7 +32,7 @@ build-test)
 	display
 	cd "$top/tests/bin/Debug"
 	rc=0
-	mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe Tests.dll -noshadow -parallel none | tee "$RUN/xunit.out" || rc=$?
+	mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe Tests.dll -noshadow -noappdomain -parallel none | tee "$RUN/xunit.out" || rc=$?
 	# The runner's summary as one closing line.
 	sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$RUN/xunit.out" | tail -1 |
 		{ read -r total errors failed skipped && echo "$((total - errors - failed - skipped)) passed, $((errors + failed)) failed, $skipped skipped"; }
