@@ -83,10 +83,18 @@ static class Portal
 			context.Response.StatusCode = 500;
 			answer = fault(e.Message);
 		}
-		byte[] body = Encoding.UTF8.GetBytes(answer);
-		context.Response.ContentType = contentType;
-		context.Response.OutputStream.Write(body, 0, body.Length);
-		context.Response.Close();
+		try
+		{
+			byte[] body = Encoding.UTF8.GetBytes(answer);
+			context.Response.ContentType = contentType;
+			context.Response.OutputStream.Write(body, 0, body.Length);
+			context.Response.Close();
+		}
+		catch (Exception e)
+		{
+			// the caller has gone, for instance a server that was stopped while it waited
+			Console.WriteLine("{0} {1}: {2}", context.Request.HttpMethod, context.Request.Url, e.Message);
+		}
 	}
 
 	static string file(params string[] parts)
