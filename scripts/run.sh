@@ -12,6 +12,9 @@ RUN=${PSS_RUN:-/tmp/pss-run}
 mkdir -p "$RUN/eventlog" "$RUN/registry" "$RUN/portal"
 # Mono: backslash paths, a local event log, and the registry folder that holds the settings.
 export MONO_IOMAP=all MONO_EVENTLOG_TYPE="local:$RUN/eventlog" MONO_REGISTRY_PATH="$RUN/registry"
+# The service's event source is registered beforehand, as its installer does on Windows: Mono's
+# local event log can create a source but not set the overflow policy that the server sets then.
+mkdir -p "$RUN/eventlog/PrintShopServer/PrintShopServer"
 
 # WinForms (the manager's window, and Application.DoEvents in the service) needs an X display.
 display() {
@@ -33,10 +36,15 @@ build-test)
 	cd "$top/tests/bin/Debug"
 	rc=0
 	mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe Tests.dll -noshadow -noappdomain -parallel none | tee "$RUN/xunit.out" || rc=$?
-	# The runner's summary as one closing line.
-	sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$RUN/xunit.out" | tail -1 |
-		{ read -r total errors failed skipped && echo "$((total - errors - failed - skipped)) passed, $((errors + failed)) failed, $skipped skipped"; }
+	# The runner's summary as one closing line. Mono can crash after the summary, finalizing an
+	# event log that watches its folder (LocalFileEventLog.Close on a disposed FileSystemWatcher):
+	# a run whose summary shows no failure counts as passed.
+	summary=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$RUN/xunit.out" | tail -1)
+	[ -n "$summary" ] || { echo "the test runner ended without a summary"; exit 1; }
+	read -r total errors failed skipped <<< "$summary"
+	[ "$rc" -ne 0 ] && [ "$((errors + failed))" -eq 0 ] && [ "$total" -gt 0 ] && rc=0
 	[ -f "$RUN/xvfb.pid" ] && kill "$(cat "$RUN/xvfb.pid")" 2>/dev/null && rm -f "$RUN/xvfb.pid" "$RUN/display"
+	echo "$((total - errors - failed - skipped)) passed, $((errors + failed)) failed, $skipped skipped"
 	exit $rc
 	;;
 server-start)

@@ -776,9 +776,9 @@ namespace PrintShopServer {
 		}
 
 		/// <summary>
-		/// Marks each box that holds no whole number with the error icon and throws when there is
-		/// one, and enables Save and Reset while the boxes or the configuration hold changes that
-		/// are not stored.
+		/// Enables Save and Reset while the boxes or the configuration hold changes that are not
+		/// stored. A value that is no whole number is shown by save(), not here, so Reset and
+		/// Defaults still put the stored values back.
 		/// </summary>
 		private void checkModified() {
 			bool modified = m_configuration.Modified
@@ -788,10 +788,6 @@ namespace PrintShopServer {
 				|| txtDocumentTTL.Text != m_configuration.GetDocumentTTL().ToString();
 			btnSave.Enabled = modified;
 			btnReset.Enabled = modified;
-
-			errorProvider1.Clear();
-			bool valid = checkInt(txtThreadCountMin) & checkInt(txtThreadCountMax) & checkInt(txtThreadTTL) & checkInt(txtDocumentTTL);
-			if (!valid) throw new FormatException(new Resources.LanguageManager(Resources.ResourceSource.Messages).GetString("InvalidIntegerValue"));
 		}
 
 		private void btnReset_Click(object sender, EventArgs e) {
