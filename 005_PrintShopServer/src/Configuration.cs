@@ -41,19 +41,14 @@ namespace PrintShopServer
 			return Convert.ToInt32(getStored(name, defaultValue));
 		}
 
-		private static int editableDefault(string name)
-		{
-			return s_editable[name];
-		}
-
-		public int GetThreadCountMin() { return getInt("ThreadCountMin", editableDefault("ThreadCountMin")); }
-		public int GetThreadCountMax() { return getInt("ThreadCountMax", editableDefault("ThreadCountMax")); }
-		public int GetThreadTTL() { return getInt("ThreadTTL", editableDefault("ThreadTTL")); }
+		public int GetThreadCountMin() { return getInt("ThreadCountMin", s_editable["ThreadCountMin"]); }
+		public int GetThreadCountMax() { return getInt("ThreadCountMax", s_editable["ThreadCountMax"]); }
+		public int GetThreadTTL() { return getInt("ThreadTTL", s_editable["ThreadTTL"]); }
 
 		/// <summary>
 		/// Seconds a free instance keeps its document open; -1 is infinite.
 		/// </summary>
-		public int GetDocumentTTL() { return getInt("DocumentTTL", editableDefault("DocumentTTL")); }
+		public int GetDocumentTTL() { return getInt("DocumentTTL", s_editable["DocumentTTL"]); }
 
 		public int GetThreadCountMaxPrint() { return getInt("ThreadCountMaxPrint", 2); }
 		public int GetThreadTimeoutSeconds() { return getInt("ThreadTimeoutSeconds", 600); }
@@ -109,7 +104,7 @@ namespace PrintShopServer
 			get
 			{
 				foreach (KeyValuePair<string, object> pending in m_pending)
-					if (!pending.Value.Equals(Convert.ToInt32(getStored(pending.Key, editableDefault(pending.Key)))))
+					if (!pending.Value.Equals(Convert.ToInt32(getStored(pending.Key, s_editable[pending.Key]))))
 						return true;
 				return false;
 			}
