@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Timers;
 
 namespace PrintShopServer.PrintShopMail
 {
@@ -30,13 +29,8 @@ namespace PrintShopServer.PrintShopMail
             killBusyTimer();
             killAwaitingMaidenAssignmentTimer();
             killTerminationTimer();
-            if (m_documentTtlTimer != null)
-            {
-                m_documentTtlTimer.Stop();
-                m_documentTtlTimer.Elapsed -= new ElapsedEventHandler(m_documentTtlTimer_Elapsed);
-                m_documentTtlTimer.Dispose();
-                m_documentTtlTimer = null;
-            }
+            // Stops the document TTL timer and closes the open document.
+            m_documentTtlTimer_Elapsed(null, null);
 
             if (m_automatedPrinting != null)
             {
