@@ -100,6 +100,16 @@ public class ServiceTests : IClassFixture<ServiceTests.Server>
 	}
 
 	[Fact]
+	public void StopThenStartBringsTheInstancesAndAClientBack()
+	{
+		m_server.Clients.Stop();
+		Assert.Equal(new[] { 0, 0 }, new[] { PssSystemData.PswClients_Count, PssSystemData.PsmInstances_Count });
+		Assert.True(m_server.Clients.Start());
+		Assert.Equal(new[] { 1, 1 }, new[] { PssSystemData.PswClients_Count, PssSystemData.PsmInstances_Count });
+		Assert.Contains("finish status=4", m_portal.Run(20, 1, render("", "<jpeg layout_number=\"1\"/>")));
+	}
+
+	[Fact]
 	public void AJpegPreviewIsUploadedAndNamedInTheResult()
 	{
 		Assert.Contains("finish status=4", m_portal.Run(1, 1, render("", "<jpeg layout_number=\"2\"/>")));

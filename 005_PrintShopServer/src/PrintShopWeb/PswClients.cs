@@ -180,10 +180,9 @@ namespace PrintShopServer.PrintShopWeb
 			// Finalize the PrintShop Mail instances.
 
 			m_psmInstances.Stop();
-			// After Stop the engine instances are gone; Start on this object would then fail on
-			// m_psmInstances.
-			m_psmInstances = null;
+			// The stopped engine pool is kept, so Start on this object brings it and a first client back.
 			PswClient.StatusUpdated = false;
+			m_stopping = false;
 			m_running = false;
 		}
 		
