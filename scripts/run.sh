@@ -5,13 +5,15 @@
 #   run.sh server-stop         stop both
 #   run.sh manager             the service manager window
 #   run.sh example-multiup | example-cms | example-publish [PORT]
-# State of a run (event log, settings, portal folder, lock files) is kept in $PSS_RUN (/tmp/pss-run).
+# State of a run (event log, settings, portal folder, service table) is kept in $PSS_RUN (/tmp/pss-run).
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 RUN=${PSS_RUN:-/tmp/pss-run}
-mkdir -p "$RUN/eventlog" "$RUN/registry" "$RUN/portal"
-# Mono: backslash paths, a local event log, and the registry folder that holds the settings.
-export MONO_IOMAP=all MONO_EVENTLOG_TYPE="local:$RUN/eventlog" MONO_REGISTRY_PATH="$RUN/registry"
+mkdir -p "$RUN/eventlog" "$RUN/registry" "$RUN/portal" "$RUN/services"
+# Mono: backslash paths, a local event log, and the registry folder that holds the settings; the
+# service table of the service control stand-in (stubs/ServiceControl).
+export MONO_IOMAP=all MONO_EVENTLOG_TYPE="local:$RUN/eventlog" MONO_REGISTRY_PATH="$RUN/registry" PSS_SERVICES="$RUN/services"
+lock="$RUN/services/PrintShopServer.lock"
 # The service's event source is registered beforehand, as its installer does on Windows: Mono's
 # local event log can create a source but not set the overflow policy that the server sets then.
 mkdir -p "$RUN/eventlog/PrintShopServer/PrintShopServer"
@@ -52,18 +54,20 @@ server-start)
 	display
 	mono "$top/stubs/Portal/bin/Debug/Portal.exe" "$port" "$RUN/portal" > "$RUN/portal.out" 2>&1 &
 	echo $! > "$RUN/portal.pid"
-	mono-service -l:"$RUN/pss.lock" -d:"$RUN" "$top/007_PrintShopServer/bin/Debug/PrintShopServer.exe"
-	echo "portal stand-in on http://localhost:$port/ (folder $RUN/portal), service lock $RUN/pss.lock, event log $RUN/eventlog"
+	mono-service -l:"$lock" -d:"$RUN/services" "$top/007_PrintShopServer/bin/Debug/PrintShopServer.exe"
+	echo "portal stand-in on http://localhost:$port/ (folder $RUN/portal), service lock $lock, event log $RUN/eventlog"
 	;;
 server-stop)
-	[ -f "$RUN/pss.lock" ] && kill "$(cat "$RUN/pss.lock")" && while [ -f "$RUN/pss.lock" ]; do sleep 1; done
+	[ -f "$lock" ] && kill "$(cat "$lock")" && while [ -f "$lock" ]; do sleep 1; done
 	[ -f "$RUN/portal.pid" ] && kill "$(cat "$RUN/portal.pid")" 2>/dev/null && rm -f "$RUN/portal.pid"
 	[ -f "$RUN/xvfb.pid" ] && kill "$(cat "$RUN/xvfb.pid")" 2>/dev/null && rm -f "$RUN/xvfb.pid" "$RUN/display"
 	true
 	;;
 manager)
 	display
-	mono "$top/003_PrintShopServer/bin/Debug/PssManager.exe"
+	# The print server installed in the service table; the Services console's stand-in on the PATH.
+	printf '%s\n%s\n' "$top/007_PrintShopServer/bin/Debug/PrintShopServer.exe" "$(id -un)" > "$RUN/services/PrintShopServer.service"
+	PATH="$top/stubs:$PATH" mono "$top/003_PrintShopServer/bin/Debug/PssManager.exe"
 	;;
 example-multiup)
 	mono "$top/examples/MultiUpExample/bin/Debug/MultiUpExample.exe"

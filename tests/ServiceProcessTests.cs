@@ -3,15 +3,18 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using PrintShopServer.Monitoring;
 using PrintShopServer.Monitoring.Remoting;
+using PrintShopServer.Service;
 using Xunit;
 using Monitor = PrintShopServer.Monitoring.Remoting.Monitor;
 
 /// <summary>
-/// The service program itself, started under mono-service beside the portal stand-in, and read
-/// from this process over IPC. The event log is read while no service writes to it.
+/// The service program itself, started and stopped by the service manager's PssService through the
+/// service control stand-in beside the portal stand-in, and read from this process over IPC. The
+/// event log is read while no service writes to it.
 /// </summary>
 public class ServiceProcessTests
 {
@@ -41,22 +44,22 @@ public class ServiceProcessTests
 	/// <summary>
 	/// Starts the service and waits until its monitor answers over IPC.
 	/// </summary>
-	static Process start(string lockFile, string folder)
+	static void start(PssService pss)
 	{
 		if (s_monitor == null)
 		{
 			new RemotingClient().Start();
 			s_monitor = new Monitor();
 		}
-		Process process = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:" + lockFile + " -d:" + folder + " " + service) { UseShellExecute = false });
+		pss.Start();
+		Assert.True(waitFor(() => pss.Status == ServiceControllerStatus.Running, 30));
 		Assert.True(waitFor(() => s_monitor.PswClients_Count >= 1, 30));
-		return process;
 	}
 
-	static void stop(string lockFile, Process process)
+	static void stop(PssService pss)
 	{
-		Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
-		Assert.True(process.WaitForExit(60000));
+		pss.Stop();
+		Assert.True(waitFor(() => pss.Status == ServiceControllerStatus.Stopped, 60));
 	}
 
 	[Fact]
@@ -67,19 +70,23 @@ public class ServiceProcessTests
 			string temporary = Path.Combine(portal.Folder, "temporary");
 			Directory.CreateDirectory(Path.Combine(temporary, "left-over"));
 			ServiceTests.Server.Settings(new object[] { "PrintShopWebURL", portal.Url, "TemporaryFiles", temporary, "ThreadCountMin", 2 });
-			string lockFile = Path.Combine(portal.Folder, "service.lock");
-			Process running = null;
+			string services = Path.Combine(portal.Folder, "services"), before = Environment.GetEnvironmentVariable("PSS_SERVICES");
+			Directory.CreateDirectory(services);
+			File.WriteAllLines(Path.Combine(services, "PrintShopServer.service"), new[] { service, Environment.UserName });
+			Environment.SetEnvironmentVariable("PSS_SERVICES", services);
+			PssService pss = new PssService();
 			try
 			{
+				Assert.True(pss.Connect());
 				int logged = entries().Length;
-				running = start(lockFile, portal.Folder);
+				start(pss);
 				Assert.True(RemotingServices_IsProxy(s_monitor));
 				Assert.Equal(2, s_monitor.PsmInstances_Count);
 				Assert.False(Directory.Exists(Path.Combine(temporary, "left-over")));
 				Assert.True(waitFor(() => Directory.GetFiles(portal.File_("system")).Length == 1, 10));
 				portal.Run(1, 16, "");
 				Assert.Contains("upgrade?dongle_id=0", portal.Result(1));
-				stop(lockFile, running);
+				stop(pss);
 				Assert.False(Directory.Exists(temporary));
 				EventLogEntry[] since = entries().Skip(logged).ToArray();
 				Assert.Contains(since, e => e.InstanceId == (long)EventId.PSS_ServiceStartup && e.Message.StartsWith("STARTUP: PrintShopServer successfully started"));
@@ -88,21 +95,20 @@ public class ServiceProcessTests
 				Assert.Contains(since, e => e.InstanceId == (long)EventId.PSS_Ipc_Monitor);
 
 				// a start that is never stopped, and the next start
-				running = start(lockFile, portal.Folder);
+				start(pss);
 				Thread.Sleep(1000);
-				running.Kill();
-				running.WaitForExit();
-				File.Delete(lockFile);
+				Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(services, "PrintShopServer.lock")))).Kill();
+				Assert.True(waitFor(() => pss.Status == ServiceControllerStatus.Stopped, 10));
 				logged = entries().Length;
-				running = start(lockFile, portal.Folder);
-				stop(lockFile, running);
-				running = null;
+				start(pss);
+				stop(pss);
 				Assert.Contains(entries().Skip(logged), e => e.Message.Contains("Last shutdown of PrintShopServer FAILED"));
 			}
 			finally
 			{
-				if (running != null && !running.HasExited)
-					stop(lockFile, running);
+				if (pss.Status == ServiceControllerStatus.Running)
+					stop(pss);
+				Environment.SetEnvironmentVariable("PSS_SERVICES", before);
 				ServiceTests.Server.Settings(new object[] { "PrintShopWebURL", null, "TemporaryFiles", null, "ThreadCountMin", null });
 			}
 		}
