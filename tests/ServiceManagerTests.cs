@@ -78,6 +78,14 @@ public class ServiceManagerTests
 				Assert.NotEqual(string.Empty, errors.GetError(min));
 				Assert.Equal(2, new Configuration().GetThreadCountMin());
 
+				min.Text = "2";
+				max.Text = "abc";
+				threadTtl.Text = "90";
+				call(form, "btnSave_Click");
+				Assert.NotEqual(string.Empty, errors.GetError(max));
+				Assert.Equal("abc", max.Text);
+				Assert.Equal(60, new Configuration().GetThreadTTL());
+
 				// Reset puts the stored values back over what was typed
 				min.Text = "x";
 				call(form, "btnReset_Click");

@@ -864,7 +864,7 @@ namespace PrintShopServer {
 			// whole. An error from that call is shown on the min box.
 			if (checkInt(txtThreadCountMin) && checkInt(txtThreadCountMax)) {
 				isError = checkResult(txtThreadCountMin, m_configuration.SetThreadCountMinMax(int.Parse(txtThreadCountMin.Text), int.Parse(txtThreadCountMax.Text)));
-			}
+			} else isError = false;
 
 			isError = isError && checkInt(txtThreadTTL) && checkResult(txtThreadTTL, m_configuration.SetThreadTTL(int.Parse(txtThreadTTL.Text)));
 			isError = isError && checkInt(txtDocumentTTL) && checkResult(txtDocumentTTL, m_configuration.SetDocumentTTL(int.Parse(txtDocumentTTL.Text)));
