@@ -1,8 +1,10 @@
+extern alias Publishing;
 using System;
 using System.IO;
 using System.Threading;
 using System.Xml;
-using PsmLibrary.Runtime.Remoting;
+using Publishing::PrintShopWeb.Runtime.Remoting;
+using Publishing::PsmLibrary.Runtime.Remoting;
 using Xunit;
 
 /// <summary>
@@ -62,6 +64,14 @@ public class PublishingTests : IClassFixture<PublishingTests.Portal>
 
 		Assert.True(spring.UploadData(m_zip, "{\"copies\": 2}"));
 		Assert.Contains("{\"copies\": 2}", string.Concat(Array.ConvertAll(Directory.GetFiles(m_portal.File_("documents")), File.ReadAllText)));
+
+		// a created template leaves its publication type when deleted
+		Assert.True(spring.Delete());
+		Assert.Equal(0, flyers.Count);
+
+		// a password with characters that a query string reserves
+		File.AppendAllText(m_portal.File_("users.txt"), "psm:a&b+c\n");
+		Assert.True(company("a&b+c")[0][0].UploadData(m_zip, string.Empty));
 	}
 
 	[Fact]
@@ -74,6 +84,20 @@ public class PublishingTests : IClassFixture<PublishingTests.Portal>
 		Assert.True(welcome.UploadDataAsync(m_zip, string.Empty));
 		Assert.True(done.WaitOne(30000));
 		Assert.True(result);
+
+		// the uploader's own asynchronous upload of a file, and of a missing one
+		PswUploader uploader = new PswUploader();
+		string stored = null;
+		Exception error = null;
+		AutoResetEvent uploaded = new AutoResetEvent(false);
+		uploader.Uploaded += delegate (PswUploader sender, string tempFilename, Exception exception) { stored = tempFilename; error = exception; uploaded.Set(); };
+		uploader.UploadFileAsync(m_portal.Url + "/soap_1_3/functions/FAttachment.php", new FileInfo(m_zip));
+		Assert.True(uploaded.WaitOne(30000));
+		Assert.Null(error);
+		Assert.Equal(150000, new FileInfo(m_portal.File_("uploads", stored)).Length);
+		uploader.UploadFileAsync(m_portal.Url + "/soap_1_3/functions/FAttachment.php", m_portal.File_("missing.zip"));
+		Assert.True(uploaded.WaitOne(30000));
+		Assert.IsType<FileNotFoundException>(error);
 	}
 
 	[Fact]

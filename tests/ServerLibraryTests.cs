@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Xml;
 using PrintShopServer;
+using PrintShopServer.Diagnostics;
+using PrintShopServer.Monitoring;
 using PrintShopServer.PrintShopMail;
+using PrintShopServer.PrintShopWeb;
 using PrintShopServer.Threading;
 using Xunit;
 using Communication = PrintShopServer.Xml;
@@ -156,6 +161,15 @@ public class ServerLibraryTests
 			first.Revive();
 			second.Revive();
 			Assert.Same(second, instances.GetInstance(client, template));
+
+			// a render asked of a busy instance is refused and leaves the running job busy
+			Thread hanging = new Thread(() => second.HangThread(2));
+			hanging.Start();
+			Thread.Sleep(300);
+			second.Render();
+			Assert.IsType<PrintShopServer.Exceptions.BusyException>(second.PsmRenderAction.ResultException);
+			Assert.True(second.Busy);
+			Assert.True(hanging.Join(5000));
 			second.Release();
 			second.Revive();
 
@@ -171,6 +185,146 @@ public class ServerLibraryTests
 			configuration.ResetDefaults();
 			Directory.Delete(folder, true);
 		}
+	}
+
+	[Fact]
+	public void AFileUrlIsUsedInPlace()
+	{
+		string template = Path.GetTempFileName();
+		Assert.Equal(template, PrintShopServer.PrintShopWeb.PswTools.DownloadAndSaveFileFromUrl(new Uri(template).AbsoluteUri));
+		File.Delete(template);
+		Assert.Null(PrintShopServer.PrintShopWeb.PswTools.DownloadAndSaveFileFromUrl(new Uri(template).AbsoluteUri));
+	}
+
+	[Fact]
+	public void AnAsynchronousUploadOfAMissingFileReportsItsError()
+	{
+		PrintShopWeb.Runtime.Remoting.PswUploader uploader = new PrintShopWeb.Runtime.Remoting.PswUploader();
+		Exception error = null;
+		ManualResetEvent uploaded = new ManualResetEvent(false);
+		uploader.Uploaded += delegate (PrintShopWeb.Runtime.Remoting.PswUploader sender, string tempFilename, Exception exception) { error = exception; uploaded.Set(); };
+		uploader.UploadFileAsync("http://localhost:8094/upload", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+		Assert.True(uploaded.WaitOne(5000));
+		Assert.IsType<FileNotFoundException>(error);
+	}
+
+	[Fact]
+	public void AReplayedSimulatedRequestIsWorkedAsAPortalAction()
+	{
+		PsmInstances instances = new PsmInstances();
+		PsmInstances.loadVersions = false;
+		PssSystemData.SimulationMode = SimulationMode.RequestAndResults;
+		Assert.True(instances.Start());
+		PswClient client = new PswClient(instances);
+		try
+		{
+			PssSystemData.SimulationRequests_Enqueue(new ActionSimulationData { nActionID = 7, nActionTypeID = (int)ActionType.UpgradeURL, nSimulatedPauseDuration = -1 });
+			client.Start(ActionType.Any);
+			for (int i = 0; i < 100 && PssSystemData.SimulationResults_Count == 0; i++)
+				Thread.Sleep(100);
+			ActionSimulationData result = PssSystemData.SimulationResults_Dequeue();
+			Assert.Equal(7, result.nActionID);
+			Assert.Contains("upgrade?dongle_id=", (string)result.Result);
+		}
+		finally
+		{
+			PssSystemData.SimulationMode = SimulationMode.None;
+			client.Dispose();
+			instances.Stop();
+			PsmInstances.loadVersions = true;
+		}
+	}
+
+	[Fact]
+	public void AClientAsksAgainAfterAnIdleTimeoutAndADisposedOneNoLongerRetries()
+	{
+		PortalProcess portal = new PortalProcess(8094);
+		ServiceTests.Server.Settings(new object[] { "PrintShopWebURL", portal.Url, "WsdlTimeout", 1 });
+		PswClient client = new PswClient(new PsmInstances()), retrying = null;
+		try
+		{
+			bool finished = false;
+			client.WorkFinished += delegate { finished = true; };
+			// the portal holds each getAction for 3 seconds, longer than the client waits
+			client.Start(ActionType.Any);
+			Thread.Sleep(4000);
+			Assert.False(finished);
+			client.Dispose();
+
+			// a client that finds no portal retries in 10 seconds, unless it is disposed first
+			ServiceTests.Server.Settings(new object[] { "PrintShopWebURL", "http://localhost:8093" });
+			int logged = eventLogCount();
+			retrying = new PswClient(new PsmInstances());
+			retrying.Start(ActionType.Any);
+			for (int i = 0; i < 50 && !eventLog(logged).Contains("PrintShop Web is unreachable"); i++)
+				Thread.Sleep(100);
+			Assert.Contains("PrintShop Web is unreachable", eventLog(logged));
+			retrying.Dispose();
+			logged = eventLogCount();
+			Thread.Sleep(11000);
+			Assert.DoesNotContain("PrintShop Web is unreachable", eventLog(logged));
+		}
+		finally
+		{
+			client.Dispose();
+			if (retrying != null)
+				retrying.Dispose();
+			portal.Dispose();
+			ServiceTests.Server.Settings(new object[] { "PrintShopWebURL", null, "WsdlTimeout", null });
+		}
+	}
+
+	static int eventLogCount()
+	{
+		using (EventLog log = new EventLog("PrintShopServer"))
+			return log.Entries.Count;
+	}
+
+	static string eventLog(int from)
+	{
+		using (EventLog log = new EventLog("PrintShopServer"))
+			return string.Join("\n", log.Entries.Cast<EventLogEntry>().Skip(from).Select(e => e.Message));
+	}
+
+	[Fact]
+	public void LockManagerAfterADeadlockClearLetsOneWaiterInAtATime()
+	{
+		LockManager lockManager = new LockManager();
+		Guid stuck = lockManager.Lock();
+		Exception deadlock = null;
+		Thread first = new Thread(() => { try { lockManager.Lock(); } catch (Exception e) { deadlock = e; } });
+		first.Start();
+		// two more waiters come shortly before the first one gives up after 60 seconds
+		Thread.Sleep(55000);
+		int inside = 0, most = 0;
+		Exception failure = null;
+		List<Thread> waiters = new List<Thread>();
+		for (int i = 0; i < 2; i++)
+		{
+			Thread waiter = new Thread(() =>
+			{
+				try
+				{
+					Guid ticket = lockManager.Lock();
+					lock (waiters) most = Math.Max(most, ++inside);
+					Thread.Sleep(1000);
+					lock (waiters) inside--;
+					lockManager.Unlock(ticket);
+				}
+				catch (Exception e) { failure = e; }
+			});
+			waiter.Start();
+			waiters.Add(waiter);
+		}
+		Assert.True(first.Join(70000));
+		Assert.NotNull(deadlock);
+		// the stuck holder's late unlock takes no other waiter's turn
+		Thread.Sleep(300);
+		lockManager.Unlock(stuck);
+		foreach (Thread waiter in waiters)
+			Assert.True(waiter.Join(5000));
+		Assert.Null(failure);
+		Assert.Equal(1, most);
 	}
 
 	[Fact]

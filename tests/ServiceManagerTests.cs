@@ -90,6 +90,27 @@ public class ServiceManagerTests
 				min.Text = "x";
 				call(form, "btnReset_Click");
 				Assert.Equal(new[] { "2", "6", "60", "-1" }, new[] { min.Text, max.Text, threadTtl.Text, documentTtl.Text });
+
+				// closing with a typed value that was not saved asks first; closing the question cancels
+				min.Text = "3";
+				bool asked = false;
+				System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 500 };
+				answer.Tick += delegate
+				{
+					foreach (Form question in Application.OpenForms)
+						if (question != form)
+						{
+							asked = true;
+							question.Close();
+							return;
+						}
+				};
+				answer.Start();
+				FormClosingEventArgs closing = new FormClosingEventArgs(CloseReason.UserClosing, false);
+				typeof(Main).GetMethod("Main_FormClosing", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { form, closing });
+				answer.Stop();
+				Assert.True(asked);
+				Assert.True(closing.Cancel);
 			}
 			finally
 			{

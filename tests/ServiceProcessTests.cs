@@ -20,6 +20,7 @@ public class ServiceProcessTests
 {
 	static string service = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "PrintShopServer.exe");
 	static Monitor s_monitor;
+	static RemotingClient s_client = new RemotingClient();
 
 	static EventLogEntry[] entries()
 	{
@@ -48,7 +49,7 @@ public class ServiceProcessTests
 	{
 		if (s_monitor == null)
 		{
-			new RemotingClient().Start();
+			s_client.Start();
 			s_monitor = new Monitor();
 		}
 		pss.Start();
@@ -93,6 +94,11 @@ public class ServiceProcessTests
 				Assert.Equal((long)EventId.PSS_ServiceShutdown, since.Last().InstanceId);
 				Assert.Equal(2, since.Count(e => e.Message.StartsWith("PrintShop Mail Instance created.")));
 				Assert.Contains(since, e => e.InstanceId == (long)EventId.PSS_Ipc_Monitor);
+
+				// the IPC client stopped and started again
+				s_client.Stop();
+				s_client.Start();
+				s_monitor = new Monitor();
 
 				// a start that is never stopped, and the next start
 				start(pss);

@@ -66,6 +66,10 @@ namespace PrintShopServer {
 			if (disposing && (components != null)) {
 				components.Dispose();
 			}
+			if (disposing) {
+				m_statisticsTimer.Dispose();
+				if (m_userNameTimer != null) m_userNameTimer.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 
@@ -447,10 +451,14 @@ namespace PrintShopServer {
 			LoadLanguage();
 
 			m_statisticsTimer.Elapsed += new System.Timers.ElapsedEventHandler(m_statisticsTimer_Elapsed);
+			// The form's timers raise Elapsed on this form's thread, where their handlers write to
+			// the controls; the statistics timer refreshes every status, connected or not.
+			m_statisticsTimer.SynchronizingObject = this;
+			m_statisticsTimer.Start();
 
-			// The System.Timers timers raise Elapsed on thread-pool threads, and their handlers
-			// call update(), which writes to controls. Cross-thread checking is switched off for
-			// the whole process here so those writes do not throw.
+			// The services' StatusChanged handlers still call update() from the services' poll
+			// threads. Cross-thread checking is switched off for the whole process here so those
+			// writes do not throw.
 			Control.CheckForIllegalCrossThreadCalls = false;
 
 			// StatusChanged is subscribed only when Connect succeeds. A service that fails to
@@ -639,11 +647,13 @@ namespace PrintShopServer {
 			} catch {
 				lblUID.Text = string.Empty;
 			}
+			managementObject.Dispose();
 
 			// The timer is created only once. From then on it calls this method every 1000 ms, so
 			// the account name keeps tracking changes made in the Services console.
 			if (m_userNameTimer == null) {
 				m_userNameTimer = new System.Timers.Timer(1000);
+				m_userNameTimer.SynchronizingObject = this;
 				m_userNameTimer.Elapsed += new System.Timers.ElapsedEventHandler(m_userNameTimer_Elapsed);
 				m_userNameTimer.AutoReset = true;
 				m_userNameTimer.Start();
@@ -803,11 +813,13 @@ namespace PrintShopServer {
 		}
 
 		/// <summary>
-		/// Asks only when the configuration reports unsaved changes. Cancel keeps the form open,
-		/// and so does Yes when save() rejects a value. No closes the form without saving.
+		/// Asks only when the boxes or the configuration hold unsaved changes (checkModified).
+		/// Cancel keeps the form open, and so does Yes when save() rejects a value. No closes the
+		/// form without saving.
 		/// </summary>
 		private void Main_FormClosing(object sender, FormClosingEventArgs e) {
-			if (m_configuration.Modified) {
+			checkModified();
+			if (btnSave.Enabled) {
 				DialogResult result = MessageBox.Show(
 					this,
 					Resources.LanguageManager.GetString(Resources.ResourceSource.Form_Main, "saveChanges"),

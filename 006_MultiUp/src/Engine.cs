@@ -221,10 +221,9 @@ namespace MultiUp
 			get { return priorities; }
 			set
 			{
-				// The pattern is not anchored, so any string containing three distinct letters
-				// from X, Y and Z is accepted; a null value throws from Regex.IsMatch, not from
-				// this check.
-				if (!Regex.IsMatch(value, "(?:([X-Z])(?!.*\\1)){3}")) { throw new ArgumentException("Priorities must be a permutation of \'XYZ\'"); }
+				// The whole string must be three distinct letters from X, Y and Z; a null value
+				// throws from Regex.IsMatch, not from this check.
+				if (!Regex.IsMatch(value, "^(?:([X-Z])(?!.*\\1)){3}$")) { throw new ArgumentException("Priorities must be a permutation of \'XYZ\'"); }
 				priorities = value;
 			}
 		}
@@ -410,6 +409,11 @@ namespace MultiUp
 		private static int progressMax;
 
 		/// <summary>
+		/// First record of the call, which counts as progress 1
+		/// </summary>
+		private static int progressFirstRecord;
+
+		/// <summary>
 		/// Calculates the stack and fills the joblist
 		/// </summary>
 		/// <param name="firstLayout">Number of first layout</param>
@@ -427,6 +431,7 @@ namespace MultiUp
 			// Progress is reported against the record count of the whole call, not of each split
 			// chunk.
 			progressMax = totalRecords;
+			progressFirstRecord = firstRecord;
 
 			// store layout numbers into fancy list
 			List<Layout> layouts = new List<Layout>();
@@ -672,7 +677,7 @@ namespace MultiUp
 				// fire progress only if 100ms elapsed since last call
 				if ((DateTime.Now - time).TotalMilliseconds > 100 && FireProgress != null)
 				{
-					FireProgress(recNum, progressMax);
+					FireProgress(recNum - progressFirstRecord + 1, progressMax);
 					time = DateTime.Now;
 				}
 

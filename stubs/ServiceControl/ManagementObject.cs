@@ -7,7 +7,7 @@ using System.ServiceProcess;
 
 namespace System.Management
 {
-	public class ManagementObject
+	public class ManagementObject : IDisposable
 	{
 		readonly string m_path;
 		readonly Dictionary<string, object> m_properties = new Dictionary<string, object>();
@@ -32,6 +32,10 @@ namespace System.Management
 		public object this[string propertyName]
 		{
 			get { return m_properties[propertyName]; }
+		}
+
+		public void Dispose()
+		{
 		}
 	}
 }

@@ -14,6 +14,8 @@ namespace PrintShopServer.Service {
         protected System.Timers.Timer m_pollTimer = new System.Timers.Timer();
         private string m_serviceName = String.Empty;
         private ServiceControllerStatus m_cachedStatus = ServiceControllerStatus.Stopped;
+        // The status the poll last saw; Status also refreshes m_cachedStatus for other callers.
+        private ServiceControllerStatus m_polledStatus = ServiceControllerStatus.Stopped;
         protected ServiceTargetStatus m_targetStatus = ServiceTargetStatus.DontCare;
 
         public serviceBase(string serviceName) {
@@ -41,9 +43,11 @@ namespace PrintShopServer.Service {
             m_pollTimer.Stop();
 
             // Scan for Service Status
-            if (m_cachedStatus != this.Status && this.StatusChanged != null) {
+            ServiceControllerStatus polled = m_polledStatus;
+            m_polledStatus = this.Status;
+            if (polled != m_polledStatus && this.StatusChanged != null) {
                 // Fire StatusChanged event
-                this.StatusChanged(this, m_cachedStatus);
+                this.StatusChanged(this, m_polledStatus);
             }
 
             m_pollTimer.Start();

@@ -78,9 +78,10 @@ namespace PrintShopServer.Monitoring
 
 		public void Write(string message, EventLogEntryType type, EventId eventId)
 		{
-			// Runs again before every write, which builds a fresh EventLog each time and recreates
-			// the source if it was removed while the service runs.
-			initialize();
+			// Builds the EventLog again only when its source was removed while the service runs,
+			// and so recreates the source.
+			if (!EventLog.SourceExists(RES_EventLog.EventLogSource))
+				initialize();
 			this.logBook.WriteEntry(message, type, (int)eventId);
 		}
 
@@ -114,6 +115,7 @@ namespace PrintShopServer.Monitoring
 						}
 					}
 				}
+				logBook.Dispose();
 			}
 
 			// The warning goes in before the new startup entry, so the next scan still stops at

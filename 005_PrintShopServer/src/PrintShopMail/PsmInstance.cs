@@ -912,7 +912,9 @@ namespace PrintShopServer.PrintShopMail
             }
 
 
-            busy = false;
+            // A BusyException comes from the check above: the running job keeps its busy flag.
+            if (!(e is PrintShopServer.Exceptions.BusyException))
+                busy = false;
             return e;
         }
 
@@ -1057,7 +1059,8 @@ namespace PrintShopServer.PrintShopMail
             {
                 Library.Log.PsmInstanceException(m_instanceID
                     , "Attempt to get dongle data caused an error.", e);
-                busy = false;
+                if (!(e is PrintShopServer.Exceptions.BusyException))
+                    busy = false;
                 return e;
             }
         }
@@ -1076,7 +1079,8 @@ namespace PrintShopServer.PrintShopMail
             {
                 Library.Log.PsmInstanceException(m_instanceID
                     , "Attempt to get the upgrade URL from PrintShop Mail caused an error.", e);
-                busy = false;
+                if (!(e is PrintShopServer.Exceptions.BusyException))
+                    busy = false;
                 return e;
             }
         }
@@ -1095,7 +1099,8 @@ namespace PrintShopServer.PrintShopMail
             {
                 Library.Log.PsmInstanceException(m_instanceID
                     , string.Format("Attempt to upgrade the dongle caused an error.\r\nUpgrade code:\r\n{0}", upgradeCode), e);
-                busy = false;
+                if (!(e is PrintShopServer.Exceptions.BusyException))
+                    busy = false;
                 return e;
             }
         }
@@ -1115,7 +1120,8 @@ namespace PrintShopServer.PrintShopMail
             {
                 Library.Log.PsmInstanceException(m_instanceID
                     , "Can't perform HangThread function DeathAndTaxes() on PrintShop Mail.", e);
-                busy = false;
+                if (!(e is PrintShopServer.Exceptions.BusyException))
+                    busy = false;
                 return e;
             }
         }

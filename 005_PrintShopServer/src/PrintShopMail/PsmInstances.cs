@@ -332,18 +332,20 @@ namespace PrintShopServer.PrintShopMail
 
 			try
 			{
-				// The liveness check runs outside the lock; a dead instance is removed and the
-				// search repeats, which can recurse as many times as instances fail.
+				// The liveness check runs outside the lock; a dead instance is removed under the lock
+				// and the search repeats, which can recurse as many times as instances fail.
 				if (instance != null && !instance.IsAliveAndKicking)
 				{
 					Library.Log.Write(
 						"A PrintShop Mail instance is not responding. PrintShop Server will terminate the instance.",
 						System.Diagnostics.EventLogEntryType.Error, EventId.PSS_PsmInstanceNotResponding);
+					guid = this.m_lockManager_Instances.Lock();
 					try
 					{
 						this.RemoveInstance(instance);
 					}
 					catch { }
+					this.m_lockManager_Instances.Unlock(guid);
 					try
 					{
 						instance.Released -= new PsmInstance.PsmInstanceEventHandler(PsmInstance_Released);
@@ -431,12 +433,24 @@ namespace PrintShopServer.PrintShopMail
 				this.m_lockManager_Instances.Unlock(guid);
 
 
-				PsmInstance instance = new PsmInstance();
-
+				PsmInstance instance;
+				try
+				{
+					instance = new PsmInstance();
+				}
+				catch
+				{
+					// An instance that failed to start is no longer starting.
+					guid = this.m_lockManager_Instances.Lock();
+					this.InstancesStartingCount--;
+					this.m_lockManager_Instances.Unlock(guid);
+					throw;
+				}
 
 				// Locking again here because Visual Basic COM+ registered PrintShopMail Service Provider 
 				// must not be accessed by more than one process under any circumstances!
 				guid = this.m_lockManager_Instances.Lock();
+				Exception registrationError = null;
 				try
 				{
 					this.m_dongleID = instance.DongleID;
@@ -445,7 +459,7 @@ namespace PrintShopServer.PrintShopMail
 					instance.ReadyForTermination += new PsmInstance.PsmInstanceEventHandler(this.PsmInstance_ReadyForTermination);
 					this.List.Add(instance);
 				}
-				catch { }
+				catch (Exception e) { registrationError = e; }
 				// The starting count drops even when registration failed, so waiting callers are
 				// not held back by an instance that will never appear.
 				this.InstancesStartingCount--;
@@ -456,6 +470,12 @@ namespace PrintShopServer.PrintShopMail
 				catch { }
 				this.m_lockManager_Instances.Unlock(guid);
 
+				// An instance that could not be registered is ended, and its error goes to the caller.
+				if (registrationError != null)
+				{
+					instance.Dispose();
+					throw registrationError;
+				}
 				return instance;
 			}
 			catch (Exception e) { throw e; }

@@ -42,11 +42,8 @@ namespace PrintShopServer.PrintShopMail
 
 			if (renderType == RenderType.JPEG)
 			{
-				// A failed parse leaves indexFrom at 0, not 1; only a missing jpeg element gives
-				// 1.
-				if (xmlRender["jpeg"] != null)
-					int.TryParse(xmlRender["jpeg"].GetAttribute("layout_number"), out this.indexFrom);
-				else
+				// A missing jpeg element or layout number that is no number gives layout 1.
+				if (xmlRender["jpeg"] == null || !int.TryParse(xmlRender["jpeg"].GetAttribute("layout_number"), out this.indexFrom))
 					this.indexFrom = 1;
 				this.indexTo = this.indexFrom;
 			}

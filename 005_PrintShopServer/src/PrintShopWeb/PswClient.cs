@@ -211,6 +211,10 @@ namespace PrintShopServer.PrintShopWeb
 					m_simulationTimer = null;
 				}
 
+				// A pending reconnect no longer asks for work for this client.
+				m_reconnectTimer.Stop();
+				m_reconnectTimer.Dispose();
+
 				GC.Collect();
 
 				// inform subscribers in case they're listening to this client
@@ -383,10 +387,15 @@ namespace PrintShopServer.PrintShopWeb
 
 					PrintShopWeb_Action.getActionCompletedEventArgs args = new PrintShopServer.PrintShopWeb_Action.getActionCompletedEventArgs(new object[] { impersonation }, m_actionSimulationData.exception, false, null);
 
-					// The simulation data object is passed where an IAsyncResult is expected;
-					// getActionCompleted then reads AsyncState from it and calls EndInvoke, so
-					// this path relies on that cast and state being usable as an async result.
-					getActionCompleted((IAsyncResult)(object)m_actionSimulationData);
+					// The replayed action reaches getActionCompleted as the portal's answer would,
+					// through a getAction delegate that returns it.
+					getActionAsync replay = delegate (int nEngineID, uint nDongleID, int nActionTypeID, out PrintShopWeb_Action.ActionInfo result)
+					{
+						result = impersonation;
+						return args.Error;
+					};
+					PrintShopWeb_Action.ActionInfo replayed;
+					replay.BeginInvoke(4, 0, 0, out replayed, new AsyncCallback(getActionCompleted), replay);
 				}
 			}
 			catch (Exception ex)
@@ -592,6 +601,13 @@ namespace PrintShopServer.PrintShopWeb
 			PrintShopWeb_Action.ActionInfo actionInfo;
 			Exception exc = getAction.EndInvoke(out actionInfo, ar);
 
+			// A client terminated between polls asked for nothing and ends cleanly.
+			if ((actionInfo == null) && (exc == null) && m_terminate)
+			{
+				terminate();
+				return;
+			}
+
 			// give something back if there's a request that returns null
 			if ((actionInfo == null) && (exc == null))
 				exc = new Exception("There was an unknown error while requesting PrintShop Web for work.");
@@ -600,7 +616,7 @@ namespace PrintShopServer.PrintShopWeb
 			{
 				// A timeout on the long poll is the normal idle case: the status is refreshed and
 				// the client asks again at once without pausing.
-				bool isNoResponseError = (exc is System.Net.WebException && exc.Message == "The operation has timed out");
+				bool isNoResponseError = (exc is System.Net.WebException && ((System.Net.WebException)exc).Status == System.Net.WebExceptionStatus.Timeout);
 				if (isNoResponseError || (exc is System.TimeoutException) || (exc is System.Web.Services.Protocols.SoapHeaderException))
 				{
 					if (m_terminate)
@@ -611,7 +627,7 @@ namespace PrintShopServer.PrintShopWeb
 					updateStatus();
 					askForWork();
 				}
-				else if (exc is System.Net.WebException && exc.Message == "Unable to connect to the remote server")
+				else if (exc is System.Net.WebException && ((System.Net.WebException)exc).Status == System.Net.WebExceptionStatus.ConnectFailure)
 				{
 					pauseAndRetry(exc);
 				}
@@ -877,11 +893,8 @@ namespace PrintShopServer.PrintShopWeb
 				int nLayoutNumber = -1;
 				if (nRenderType == PrintShopMail.RenderType.JPEG)
 				{
-					// A JPEG with no jpeg element uses layout 1; if the attribute is present but
-					// not numeric, TryParse leaves 0.
-					if (xmlRender["jpeg"] != null)
-						int.TryParse(xmlRender["jpeg"].GetAttribute("layout_number"), out nLayoutNumber);
-					else
+					// A JPEG with no jpeg element or no numeric layout number uses layout 1.
+					if (xmlRender["jpeg"] == null || !int.TryParse(xmlRender["jpeg"].GetAttribute("layout_number"), out nLayoutNumber))
 						nLayoutNumber = 1;
 				}
 
@@ -912,7 +925,9 @@ namespace PrintShopServer.PrintShopWeb
 			// Handlers are unsubscribed first because the same instance may be given to another
 			// client later and must not call back into this one.
 			sender.Rendered -= new PrintShopMail.PsmInstance.RenderedEventHandler(m_psmInstance_Rendered);
-			terminateProgress();
+			// A PDF keeps its progress timer for the upload; finishWork stops it.
+			if (renderAction.RenderType != PrintShopMail.RenderType.PDF)
+				terminateProgress();
 
 			Exception exc = null;
 			string sResult = string.Empty;
@@ -1145,10 +1160,10 @@ namespace PrintShopServer.PrintShopWeb
 
 		private void work_HangThread(PrintShopWeb_Action.ActionInfo actionInfo)
 		{
-			int nSeconds = 60;
-			// A non-numeric value makes TryParse set 0, so the default of 60 seconds applies only
-			// when parsing is skipped, never in practice.
-			int.TryParse(actionInfo.cActionData, out nSeconds);
+			int nSeconds;
+			// A non-numeric value hangs for the default of 60 seconds.
+			if (!int.TryParse(actionInfo.cActionData, out nSeconds))
+				nSeconds = 60;
 
 			// use common initialization procedure for all the rendering types (lock PrintShopMail instance)
 			try
@@ -1233,8 +1248,8 @@ namespace PrintShopServer.PrintShopWeb
 
 		private void m_progressTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
-			// The handler can still run after terminateProgress nulled the timer, for example when
-			// called directly from uploader_Uploaded; it then does nothing.
+			// The handler can still run after terminateProgress nulled the timer, for example a
+			// tick that was already under way when the job finished; it then does nothing.
 			if (m_progressTimer == null)
 				return;
 

@@ -77,9 +77,10 @@ namespace PrintShopServer.PrintShopWeb
 
 			m_running = true;
 
-			// On failure m_running stays true, so a later Start returns true without retrying.
+			// On failure m_running is cleared again, so a later Start retries.
 			if (!m_psmInstances.Start())
 			{
+				m_running = false;
 				return false;
 			}
 
@@ -111,7 +112,7 @@ namespace PrintShopServer.PrintShopWeb
 
 			// Only the first idle client is disposed before the shutdown loop; other idle ones are
 			// handled there.
-			foreach (PswClient client in this)
+			foreach (PswClient client in InnerList.ToArray())
 				if ((client != null) && (client.Status == ActionStatus.NULL))
 				{
 					idleclient = client;
@@ -130,11 +131,12 @@ namespace PrintShopServer.PrintShopWeb
 
 			// Asks every client to stop once per second and waits while any is Processing or
 			// Waiting, for at most 22 rounds (attempts 0 to 21), then disposes all regardless.
+			// The loops go over a copy of the list, which a finishing client leaves meanwhile.
 			do
 			{
 				active = 0;
 
-				foreach (PswClient client in this)
+				foreach (PswClient client in InnerList.ToArray())
 				{
 					client.Stop();
 
@@ -156,7 +158,7 @@ namespace PrintShopServer.PrintShopWeb
 
 			try
 			{
-				foreach (PswClient client in this)
+				foreach (PswClient client in InnerList.ToArray())
 				{
 					try
 					{
@@ -300,10 +302,12 @@ namespace PrintShopServer.PrintShopWeb
             // one.
             m_freeClient = null;
 
+            Guid guid = m_lockManager.Lock();
             if (client.ActionType == ActionType.Print)
             {
                 m_printing++;
             }
+            m_lockManager.Unlock(guid);
 
             addClient();
         }

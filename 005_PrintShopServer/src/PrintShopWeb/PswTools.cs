@@ -53,6 +53,8 @@ namespace PrintShopServer.PrintShopWeb
 
                 TextReader textReader = new StreamReader(objHttpWebResponse.GetResponseStream());
                 string responseXml = textReader.ReadToEnd();
+                textReader.Close();
+                objHttpWebResponse.Close();
                 response.LoadXml(responseXml);
 
                 // The reply counts as valid only if the root holds a service element named
@@ -82,10 +84,10 @@ namespace PrintShopServer.PrintShopWeb
                 // See if this is a local file.
                 if (request is FileWebRequest)
                 {
-                    // For a file url the original path is returned without copying, or null if the
-                    // file does not exist.
-                    info = new FileInfo(url);
-                    return info.Exists ? url : null;
+                    // For a file url or path the local path is returned without copying, or null if
+                    // the file does not exist.
+                    info = new FileInfo(request.RequestUri.LocalPath);
+                    return info.Exists ? request.RequestUri.LocalPath : null;
                 }
 
                 url = url.Replace("\\", "/");
@@ -124,14 +126,20 @@ namespace PrintShopServer.PrintShopWeb
                     return null;
                 }
 
-                int currentByte = UploadStream.ReadByte();
-                while (currentByte != -1)
+                try
                 {
-                    destStream.WriteByte((byte)currentByte);
-                    currentByte = UploadStream.ReadByte();
+                    int currentByte = UploadStream.ReadByte();
+                    while (currentByte != -1)
+                    {
+                        destStream.WriteByte((byte)currentByte);
+                        currentByte = UploadStream.ReadByte();
+                    }
                 }
-                UploadStream.Close();
-                destStream.Close();
+                finally
+                {
+                    UploadStream.Close();
+                    destStream.Close();
+                }
 
                 return destFilename;
             }

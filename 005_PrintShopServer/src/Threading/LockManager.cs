@@ -6,7 +6,7 @@ namespace PrintShopServer.Threading
 {
 	/// <summary>
 	/// First-come ticket lock: callers queue a Guid and wait until theirs is at the head; Unlock
-	/// removes the head.
+	/// removes the caller's ticket from the head.
 	/// </summary>
 	class LockManager
 	{
@@ -28,21 +28,24 @@ namespace PrintShopServer.Threading
 				while (!waiting_in)
 				{
 					TimeSpan UpTime1 = DateTime.Now - before1;
-					// After 60 seconds of waiting, all tickets are dropped, releasing every queued
-					// waiter and failing this caller.
+					// After 60 seconds of waiting, all tickets are dropped, releasing the queue for
+					// the other waiters and failing this caller.
 					if (UpTime1.TotalSeconds >= 60)
 					{
 						// deadlock:
-						m_tickets.Clear();
+						lock (this)
+							m_tickets.Clear();
 						throw new Exception("Deadlock in either PrintShop Mail instances or PrintShop Web clients.");
 					}
 					Thread.Sleep(10);
 
 					lock (this)
 					{
-						// An empty queue, for example after a deadlock clear, also lets the waiter
-						// in.
-						waiting_in = m_tickets.Count == 0 || ((Guid)m_tickets.Peek()) == ticket;
+						// A ticket dropped by a deadlock clear queues again, so the waiters still go
+						// in one at a time.
+						if (!m_tickets.Contains(ticket))
+							m_tickets.Enqueue(ticket);
+						waiting_in = ((Guid)m_tickets.Peek()) == ticket;
 					}
 				}
 			}
@@ -60,11 +63,10 @@ namespace PrintShopServer.Threading
 			{
 				try
 				{
-					// Removes the head whether or not it matches ticket, and throws
-					// InvalidOperationException if the queue is empty.
-					Guid dequeueTicket = (Guid)m_tickets.Dequeue();
-					if (ticket == dequeueTicket)
-						return;
+					// Removes the head only when it is the caller's ticket; a ticket dropped by a
+					// deadlock clear is no longer queued.
+					if (m_tickets.Count > 0 && (Guid)m_tickets.Peek() == ticket)
+						m_tickets.Dequeue();
 				}
 				catch (Exception ex)
 				{

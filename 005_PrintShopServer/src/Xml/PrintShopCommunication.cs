@@ -43,6 +43,7 @@ namespace PrintShopServer.Xml
 			{
 				// Reset so a previous failure does not affect this check.
 				m_xmlValidationException = null;
+				FileStream stream = null;
 
 				try
 				{
@@ -53,7 +54,7 @@ namespace PrintShopServer.Xml
 
 					// Create schema for file and initialize validator set-up...
 					XmlSchemaSet schemas = new XmlSchemaSet();
-					FileStream stream = schemaFile.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+					stream = schemaFile.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 					TextReader textReader = new StreamReader(stream, Encoding.UTF8);
 					XmlReader xmlReader = XmlReader.Create(textReader);
 					schemas.Add(null, xmlReader);
@@ -78,8 +79,12 @@ namespace PrintShopServer.Xml
 					stream.Close();
 					return (m_xmlValidationException == null);
 				}
-				catch
+				catch (Exception e)
 				{
+					// The schema could not be read or used: that is the reason given.
+					m_xmlValidationException = new XmlException("PrintShopCommunication XML validation failure:\r\n" + e.Message, e);
+					if (stream != null)
+						stream.Close();
 					return false;
 				}
 			}

@@ -26,11 +26,12 @@ namespace PrintShopServer.Monitoring.Remoting
         private void prepare()
         {
             m_clientChannel = new IpcClientChannel();
-            // The channel and the Monitor client type are registered once per instance, until Stop
-            // clears the channel.
+            // The channel is registered until Stop unregisters it; the Monitor client type once per
+            // process.
             ChannelServices.RegisterChannel(m_clientChannel, false);
             WellKnownClientTypeEntry wk = new WellKnownClientTypeEntry(typeof(Monitor), "ipc://localhost:9355/Monitor.rem");
-            RemotingConfiguration.RegisterWellKnownClientType(wk);
+            if (RemotingConfiguration.IsWellKnownClientType(typeof(Monitor)) == null)
+                RemotingConfiguration.RegisterWellKnownClientType(wk);
         }
 
         public void Start()
@@ -43,8 +44,9 @@ namespace PrintShopServer.Monitoring.Remoting
 
         public void Stop()
         {
-            // Only the field is cleared; the registered channel stays registered, and a later
-            // Start registers a new one.
+            // The channel is unregistered, so a later Start registers a new one.
+            if (m_clientChannel != null)
+                ChannelServices.UnregisterChannel(m_clientChannel);
             m_clientChannel = null;
         }
     }

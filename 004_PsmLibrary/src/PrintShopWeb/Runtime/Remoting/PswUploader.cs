@@ -22,7 +22,7 @@ namespace PrintShopWeb.Runtime.Remoting
         #region Privates
 
         private bool m_cancel = false;
-        private MemoryStream m_asyncDataStream;
+        private Stream m_asyncDataStream;
 
         #endregion
 
@@ -95,6 +95,7 @@ namespace PrintShopWeb.Runtime.Remoting
 		public string UploadFile(string url, string shortFileName, Stream dataStream, out Exception exception)
 		{
             exception = null;
+            System.Net.HttpWebRequest webRequest = null;
             try
             {
                 m_cancel = false;
@@ -102,7 +103,6 @@ namespace PrintShopWeb.Runtime.Remoting
                 string contentType = "application/octet-stream";
                 Uri uri = new Uri(url);
                 string formdataBoundary = "----------" + DateTime.Now.Ticks.ToString("x");
-                System.Net.HttpWebRequest webRequest;
 
                 webRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(uri);
 
@@ -209,6 +209,10 @@ namespace PrintShopWeb.Runtime.Remoting
             }
             catch (Exception e)
             {
+                if (webRequest != null)
+                {
+                    webRequest.Abort();
+                }
                 exception = e;
                 return string.Empty;
             }
@@ -223,7 +227,13 @@ namespace PrintShopWeb.Runtime.Remoting
                 FileInfo uploadfile = new FileInfo(fullFilePath);
                 UploadFileAsync(url, uploadfile);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                if (Uploaded != null)
+                {
+                    Uploaded(this, string.Empty, ex);
+                }
+            }
 		}
 
 		public void UploadFileAsync(string url, FileInfo uploadfile)
@@ -233,8 +243,8 @@ namespace PrintShopWeb.Runtime.Remoting
             try
             {
                 fs = uploadfile.OpenRead();
+                m_asyncDataStream = fs;
                 UploadFileAsync(url, uploadfile.Name, fs);
-                fs.Close();
             }
             catch (Exception ex)
             {

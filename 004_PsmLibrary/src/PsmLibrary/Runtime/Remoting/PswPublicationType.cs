@@ -116,7 +116,7 @@ namespace PsmLibrary.Runtime.Remoting
         {
             this.id = id;
             this.engine = engine;
-            this.label = label;
+            this.label = loaded_label = label;
         }
 
         #endregion
@@ -148,6 +148,7 @@ namespace PsmLibrary.Runtime.Remoting
                     return null;
                 }
                 newTemplate = new PswTemplate(baseUrl, username, password, templateId, templateLabel);
+                newTemplate.Deleted += new PswTemplate.DeletedEventHandler(template_Deleted);
                 pswTemplates.Add(newTemplate);
             }
             catch

@@ -86,8 +86,8 @@ namespace PsmLibrary.Runtime.Remoting
 
                     if (errorElement != null)
                     {
-                        int n = -1;
-                        int.TryParse(errorElement.GetAttribute("id"), out n);
+                        int n;
+                        if (!int.TryParse(errorElement.GetAttribute("id"), out n)) n = -1;
                         return new ExtendedBoolean(false, n, errorElement.GetAttribute("message"));
                     }
                 }

@@ -11,7 +11,7 @@ namespace PsmLibrary.Runtime.Remoting
 
         internal static string GetPswUploadUrl(string baseUrl, string uid, string pwd)
         {
-            return getPswBase(baseUrl) + CONSTANTS.CONST_PSCOM_FileUpload + string.Format("?uid={0}&pwd={1}", uid, pwd);
+            return getPswBase(baseUrl) + CONSTANTS.CONST_PSCOM_FileUpload + string.Format("?uid={0}&pwd={1}", System.Uri.EscapeDataString(uid), System.Uri.EscapeDataString(pwd));
         }
 
         private static string getPswBase(string baseUrl)

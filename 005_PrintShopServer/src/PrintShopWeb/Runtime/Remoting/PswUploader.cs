@@ -89,6 +89,7 @@ namespace PrintShopWeb.Runtime.Remoting
 		{
 			exception = null;
 			string returnString;
+			HttpWebRequest request = null;
 			try
 			{
 				m_cancel = false;
@@ -101,7 +102,7 @@ namespace PrintShopWeb.Runtime.Remoting
 				string boundary = "----------" + DateTime.Now.Ticks.ToString("x");
 
 				// Create the web request
-				HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(uri);
+				request = (HttpWebRequest)HttpWebRequest.Create(uri);
 				// 600000 ms is 10 minutes.
 				request.Timeout = 600000; // 10 Minuten Timeout
 				request.ContentType = "multipart/form-data; boundary=" + boundary;
@@ -215,6 +216,8 @@ namespace PrintShopWeb.Runtime.Remoting
 			}
 			catch (Exception ex)
 			{
+				if (request != null)
+					request.Abort();
 				exception = ex;
 				returnString = string.Empty;
 			}
@@ -228,7 +231,11 @@ namespace PrintShopWeb.Runtime.Remoting
 				FileInfo fileinfo = new FileInfo(fullFilePath);
 				UploadFileAsync(url, fileinfo);
 			}
-			catch { }
+			catch (Exception ex)
+			{
+				if (Uploaded != null)
+					Uploaded(this, string.Empty, ex);
+			}
 		}
 
 		/// <summary>
