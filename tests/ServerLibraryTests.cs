@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -253,16 +252,16 @@ public class ServerLibraryTests
 
 			// a client that finds no portal retries in 10 seconds, unless it is disposed first
 			ServiceTests.Server.Settings(new object[] { "PrintShopWebURL", "http://localhost:8093" });
-			int logged = eventLogCount();
+			int logged = ServiceProcessTests.entries().Length;
 			retrying = new PswClient(new PsmInstances());
 			retrying.Start(ActionType.Any);
-			for (int i = 0; i < 50 && !eventLog(logged).Contains("PrintShop Web is unreachable"); i++)
+			for (int i = 0; i < 50 && !ServiceProcessTests.entries().Skip(logged).Any(e => e.Message.Contains("PrintShop Web is unreachable")); i++)
 				Thread.Sleep(100);
-			Assert.Contains("PrintShop Web is unreachable", eventLog(logged));
+			Assert.Contains(ServiceProcessTests.entries().Skip(logged), e => e.Message.Contains("PrintShop Web is unreachable"));
 			retrying.Dispose();
-			logged = eventLogCount();
+			logged = ServiceProcessTests.entries().Length;
 			Thread.Sleep(11000);
-			Assert.DoesNotContain("PrintShop Web is unreachable", eventLog(logged));
+			Assert.DoesNotContain(ServiceProcessTests.entries().Skip(logged), e => e.Message.Contains("PrintShop Web is unreachable"));
 		}
 		finally
 		{
@@ -272,18 +271,6 @@ public class ServerLibraryTests
 			portal.Dispose();
 			ServiceTests.Server.Settings(new object[] { "PrintShopWebURL", null, "WsdlTimeout", null });
 		}
-	}
-
-	static int eventLogCount()
-	{
-		using (EventLog log = new EventLog("PrintShopServer"))
-			return log.Entries.Count;
-	}
-
-	static string eventLog(int from)
-	{
-		using (EventLog log = new EventLog("PrintShopServer"))
-			return string.Join("\n", log.Entries.Cast<EventLogEntry>().Skip(from).Select(e => e.Message));
 	}
 
 	[Fact]

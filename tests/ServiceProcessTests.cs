@@ -22,7 +22,7 @@ public class ServiceProcessTests
 	static Monitor s_monitor;
 	static RemotingClient s_client = new RemotingClient();
 
-	static EventLogEntry[] entries()
+	internal static EventLogEntry[] entries()
 	{
 		using (EventLog log = new EventLog("PrintShopServer"))
 			return log.Entries.Cast<EventLogEntry>().ToArray();
