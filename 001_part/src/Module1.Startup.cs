@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using CrtImplementationDetails;
 
 /// <summary>
-/// The start-up state and helpers of the module that Module1.cs reads, and its allocator.
+/// The start-up state and helpers of the module that Module1.cs reads.
 /// </summary>
 internal partial class Module1
 {
@@ -17,12 +17,6 @@ internal partial class Module1
     internal static uint __exit_list_size;
     internal static unsafe delegate*<void>* __onexitbegin_m;
     internal static unsafe delegate*<void>* __onexitend_m;
-
-    /// <summary>
-    /// Allocates the native buffer that delete frees.
-    /// </summary>
-    [DllImport("msvcrt.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
-    public static extern unsafe void* dv(uint p0);
 
     // This module has no native or per-process initializers of its own.
     internal static bool HasPerProcess() { return false; }

@@ -639,11 +639,10 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool expected = true;
         int result = 0;
         // The exit list is set up only when the lock exists after taking a reference; otherwise 0
         // is returned.
-        if (AddLockRefAndCheck() == expected)
+        if (AddLockRefAndCheck())
         {
             // 128 bytes hold 32 entries of 4-byte function pointers, which matches the list size
             // of 32 set below.
@@ -661,8 +660,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool expected = true;
-        if (AddLockRefAndCheck() == expected)
+        if (AddLockRefAndCheck())
         {
             // Same 128-byte, 32-entry layout as the process-wide exit list.
             IntPtr intPtr = Marshal.AllocHGlobal(128);
@@ -701,7 +699,6 @@ internal partial class Module1
 
     internal static unsafe ATL.IAtlStringMgr* GetStringManager()
     {
-        ATL.IAtlStringMgr* result = AfxGetStringManager();
-        return result;
+        return AfxGetStringManager();
     }
 }
