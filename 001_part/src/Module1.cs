@@ -549,7 +549,7 @@ internal partial class Module1
     {
         // The handle starts with a null target so SetRoot can later swap in a message string
         // without allocating a new handle.
-        nint intPtr = (nint)GCHandle.Alloc((object)null);
+        nint intPtr = (nint)GCHandle.Alloc(null);
         *(int*)s = (int)intPtr;
         return s;
     }
