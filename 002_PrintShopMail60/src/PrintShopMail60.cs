@@ -20,7 +20,7 @@ namespace PrintShopMail60
 				return;
 			}
 			// The caller still receives a defined out value when nothing is subscribed.
-			result = new bool();
+			result = false;
 		}
 
 		/// <summary>
@@ -60,14 +60,14 @@ namespace PrintShopMail60
 				{
 					this.Init();
 				}
-				IAutomatedPrintingEvents_SinkHelper iautomatedPrintingEvents_SinkHelper = new IAutomatedPrintingEvents_SinkHelper();
+				IAutomatedPrintingEvents_SinkHelper sink = new IAutomatedPrintingEvents_SinkHelper();
 				int dwCookie = 0;
 				// The sink must be advised before its cookie is stored, because Unadvise later
 				// needs that exact cookie.
-				this.m_ConnectionPoint.Advise(iautomatedPrintingEvents_SinkHelper, out dwCookie);
-				iautomatedPrintingEvents_SinkHelper.m_dwCookie = dwCookie;
-				iautomatedPrintingEvents_SinkHelper.m_ProgressDelegate = (IAutomatedPrintingEvents_ProgressEventHandler)Delegate.Combine(iautomatedPrintingEvents_SinkHelper.m_ProgressDelegate, value);
-				this.m_aEventSinkHelpers.Add(iautomatedPrintingEvents_SinkHelper);
+				this.m_ConnectionPoint.Advise(sink, out dwCookie);
+				sink.m_dwCookie = dwCookie;
+				sink.m_ProgressDelegate = (IAutomatedPrintingEvents_ProgressEventHandler)Delegate.Combine(sink.m_ProgressDelegate, value);
+				this.m_aEventSinkHelpers.Add(sink);
 			}
 			finally
 			{
@@ -76,31 +76,13 @@ namespace PrintShopMail60
 		}
 
 		/// <summary>
-		/// Finds the connection point for the events interface and starts an empty sink list. The
-		/// byte array is the interface ID passed to FindConnectionPoint.
+		/// Finds the connection point for the events interface, by that interface's ID, and starts an
+		/// empty sink list.
 		/// </summary>
 		private void Init()
 		{
 			System.Runtime.InteropServices.ComTypes.IConnectionPoint connectionPoint = null;
-			Guid guid = new Guid(new byte[]
-			{
-				197,
-				19,
-				239,
-				243,
-				byte.MaxValue,
-				8,
-				241,
-				65,
-				176,
-				233,
-				94,
-				27,
-				222,
-				167,
-				6,
-				150
-			});
+			Guid guid = typeof(IAutomatedPrintingEvents).GUID;
 			// FindConnectionPoint may throw a COMException if the object does not expose this
 			// events interface.
 			this.m_ConnectionPointContainer.FindConnectionPoint(ref guid, out connectionPoint);
@@ -125,15 +107,15 @@ namespace PrintShopMail60
 					{
 						do
 						{
-							IAutomatedPrintingEvents_SinkHelper iautomatedPrintingEvents_SinkHelper = (IAutomatedPrintingEvents_SinkHelper)this.m_aEventSinkHelpers[i];
+							IAutomatedPrintingEvents_SinkHelper sink = (IAutomatedPrintingEvents_SinkHelper)this.m_aEventSinkHelpers[i];
 							// Delegate equality compares target and method, so a different
 							// delegate instance wrapping the same method still matches.
-							if (iautomatedPrintingEvents_SinkHelper.m_ProgressDelegate != null && iautomatedPrintingEvents_SinkHelper.m_ProgressDelegate.Equals(value))
+							if (sink.m_ProgressDelegate != null && sink.m_ProgressDelegate.Equals(value))
 							{
 								// The sink leaves the list before Unadvise is called. Note that
 								// the loop stops at the first match.
 								this.m_aEventSinkHelpers.RemoveAt(i);
-								this.m_ConnectionPoint.Unadvise(iautomatedPrintingEvents_SinkHelper.m_dwCookie);
+								this.m_ConnectionPoint.Unadvise(sink.m_dwCookie);
 								// count was taken before the removal, so 1 here means the list is
 								// now empty. The connection point is then released and the state
 								// reset, so the provider goes back to its uninitialised state.
@@ -288,8 +270,8 @@ namespace PrintShopMail60
 		public virtual extern string Versions { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
 
 		/// <summary>
-		/// The DispIds jump from 1610743826 to 1610743836 here, and again later. Those numbers come
-		/// from the COM type library and must not be renumbered to close the gaps.
+		/// The DispIds jump from 1610743832 to 1610743836 here. Those numbers come from the COM type
+		/// library and must not be renumbered to close the gap.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		[DispId(1610743836)]
@@ -492,8 +474,7 @@ namespace PrintShopMail60
 	}
 
 	/// <summary>
-	/// This ID must stay equal to the one Init passes to FindConnectionPoint, or no events will
-	/// arrive.
+	/// Init finds the event provider's connection point by this ID.
 	/// </summary>
 	[ComImport, TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FDispatchable), Guid("F3EF13C5-08FF-41F1-B0E9-5E1BDEA70696")]
 	public interface IAutomatedPrintingEvents
