@@ -483,7 +483,7 @@ namespace PrintShopServer {
 		private void m_eventLogManager_EntryWritten(object sender, System.Diagnostics.EntryWrittenEventArgs e) {
 			// Only entries with this instance id prompt the operator; all other entries are
 			// ignored.
-			if (e.Entry.InstanceId == 6002L) {
+			if (e.Entry.InstanceId == (long)EventId.PSW_FirstRunRequired) {
 				MessageBox.Show("Do a first run!!!!");
 			}
 		}
@@ -866,26 +866,26 @@ namespace PrintShopServer {
 
 		private bool save() {
 			errorProvider1.Clear();
-			// isError holds true while every value so far has been parsed and accepted; save()
+			// isValid holds true while every value so far has been parsed and accepted; save()
 			// persists only when it is still true at the end. The && chain stops at the first
 			// rejected field, so later fields are then neither parsed nor handed to the
 			// configuration.
-			bool isError = true;
+			bool isValid = true;
 
 			// Min and max go to the configuration in one call, so the pair can be checked as a
 			// whole. An error from that call is shown on the min box.
 			if (checkInt(txtThreadCountMin) && checkInt(txtThreadCountMax)) {
-				isError = checkResult(txtThreadCountMin, m_configuration.SetThreadCountMinMax(int.Parse(txtThreadCountMin.Text), int.Parse(txtThreadCountMax.Text)));
-			} else isError = false;
+				isValid = checkResult(txtThreadCountMin, m_configuration.SetThreadCountMinMax(int.Parse(txtThreadCountMin.Text), int.Parse(txtThreadCountMax.Text)));
+			} else isValid = false;
 
-			isError = isError && checkInt(txtThreadTTL) && checkResult(txtThreadTTL, m_configuration.SetThreadTTL(int.Parse(txtThreadTTL.Text)));
-			isError = isError && checkInt(txtDocumentTTL) && checkResult(txtDocumentTTL, m_configuration.SetDocumentTTL(int.Parse(txtDocumentTTL.Text)));
+			isValid = isValid && checkInt(txtThreadTTL) && checkResult(txtThreadTTL, m_configuration.SetThreadTTL(int.Parse(txtThreadTTL.Text)));
+			isValid = isValid && checkInt(txtDocumentTTL) && checkResult(txtDocumentTTL, m_configuration.SetDocumentTTL(int.Parse(txtDocumentTTL.Text)));
 
 			// Save is disabled whether or not the values were accepted. The next keystroke in any
 			// settings box enables it again through General_TextChanged.
 			btnSave.Enabled = false;
 
-			if (!isError) return false;
+			if (!isValid) return false;
 
 			m_configuration.Save();
 			checkModified();
