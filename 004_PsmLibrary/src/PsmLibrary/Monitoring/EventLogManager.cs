@@ -11,7 +11,6 @@ namespace PsmLibrary.Monitoring
 		{
 			if(!EventLog.SourceExists(RES_EventLog.EventLogSource))
 			{
-				EventSourceCreationData sd = new EventSourceCreationData(RES_EventLog.EventLogSource, RES_EventLog.EventLogName);
 				EventLog.CreateEventSource(RES_EventLog.EventLogSource, RES_EventLog.EventLogName);
 				EventLog eventLog = new EventLog();
 				eventLog.Source = RES_EventLog.EventLogSource;

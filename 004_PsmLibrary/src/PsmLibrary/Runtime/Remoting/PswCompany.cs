@@ -116,12 +116,12 @@ namespace PsmLibrary.Runtime.Remoting
                 { //There was an error
                     return null;
                 }
-                int templateId = int.Parse(document.DocumentElement.ChildNodes[0].InnerText);
-                if (templateId < 0)
+                int publicationTypeId = int.Parse(document.DocumentElement.ChildNodes[0].InnerText);
+                if (publicationTypeId < 0)
                 {
                     return null;
                 }
-                PswPublicationType newPublicationType = new PswPublicationType(baseUrl, username, password, templateId, engine, publicationTypeLabel);
+                PswPublicationType newPublicationType = new PswPublicationType(baseUrl, username, password, publicationTypeId, engine, publicationTypeLabel);
                 pswPublicationTypes.Add(newPublicationType);
                 return newPublicationType;
             }

@@ -49,7 +49,7 @@ namespace PsmLibrary.Runtime.Remoting
                 XmlElement eSize = element["printer_devmodeextrasize"];
                 if (eSize != null)
                 {
-                    extraSize = int.Parse(element["printer_devmodeextrasize"].InnerText);
+                    extraSize = int.Parse(eSize.InnerText);
                 }
                 else
                 {

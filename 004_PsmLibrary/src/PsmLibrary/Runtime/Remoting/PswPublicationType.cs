@@ -164,9 +164,9 @@ namespace PsmLibrary.Runtime.Remoting
         #endregion
         void template_Deleted(PswTemplate sender)
         {
-            if (pswTemplates.Contains((PswTemplate)sender))
+            if (pswTemplates.Contains(sender))
             {
-                pswTemplates.Remove((PswTemplate)sender);
+                pswTemplates.Remove(sender);
             }
         }
     }

@@ -121,7 +121,7 @@ namespace PsmLibrary.Runtime.Remoting
                 m_uploader = new PswUploader();
                 m_uploader.Progress += new PswUploader.ProgressEventHandler(m_uploader_Progress);
                 Exception exception;
-                string temp = m_uploader.UploadFile(m_uploadUrl, zipFile, out exception);
+                string tempFilename = m_uploader.UploadFile(m_uploadUrl, zipFile, out exception);
                 m_uploader.Progress -= new PswUploader.ProgressEventHandler(m_uploader_Progress);
                 if (exception != null)
                 {
@@ -134,7 +134,7 @@ namespace PsmLibrary.Runtime.Remoting
                     string s = null;
                     if (jsonParameterData.Length == 0)
                     {
-                        s = ts.saveTemplate(username, password, ID, temp);
+                        s = ts.saveTemplate(username, password, ID, tempFilename);
                         XmlDocument document = new XmlDocument();
                         document.XmlResolver = null;
                         document.LoadXml(s);
@@ -151,7 +151,7 @@ namespace PsmLibrary.Runtime.Remoting
                     }
                     else
                     {
-                        string result = ts.printDocument(username, password, temp, jsonParameterData);
+                        string result = ts.printDocument(username, password, tempFilename, jsonParameterData);
                         bRet = (result == "1");
                     }
                 }
@@ -177,8 +177,8 @@ namespace PsmLibrary.Runtime.Remoting
         {
             try
             {
-                uploadDataAsync ude = new uploadDataAsync(UploadData);
-                ude.BeginInvoke(zipPath, jsonParameterData, new AsyncCallback(uploadDataCompleted), ude);
+                uploadDataAsync uploadData = new uploadDataAsync(UploadData);
+                uploadData.BeginInvoke(zipPath, jsonParameterData, new AsyncCallback(uploadDataCompleted), uploadData);
                 return true;
             }
             catch
@@ -192,8 +192,8 @@ namespace PsmLibrary.Runtime.Remoting
 
         private void uploadDataCompleted(IAsyncResult ar)
         {
-            uploadDataAsync ude = (uploadDataAsync)ar.AsyncState;
-            bool success = ude.EndInvoke(ar);
+            uploadDataAsync uploadData = (uploadDataAsync)ar.AsyncState;
+            bool success = uploadData.EndInvoke(ar);
 
             if (Uploaded != null)
             {

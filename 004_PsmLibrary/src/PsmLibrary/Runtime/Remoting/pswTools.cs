@@ -16,14 +16,14 @@ namespace PsmLibrary.Runtime.Remoting
 
         private static string getPswBase(string baseUrl)
         {
-            string tmp = baseUrl.Trim().Trim(new char[] { '/' });
+            string url = baseUrl.Trim().Trim(new char[] { '/' });
 
-            if (!tmp.ToLower().StartsWith("http"))
+            if (!url.ToLower().StartsWith("http"))
             {
-                tmp = "http://" + tmp;
+                url = "http://" + url;
             }
 
-            return tmp;
+            return url;
         }
     }
 }
