@@ -21,16 +21,16 @@ namespace PrintShopServer.Threading
 					m_tickets.Enqueue(ticket);
 					// The caller gets in immediately only when its ticket is the only one in the
 					// queue.
-					waiting_in = ((Guid)m_tickets.Peek()) == ticket;
+					waiting_in = m_tickets.Peek() == ticket;
 				}
 
-				DateTime before1 = DateTime.Now;
+				DateTime waitStart = DateTime.Now;
 				while (!waiting_in)
 				{
-					TimeSpan UpTime1 = DateTime.Now - before1;
+					TimeSpan waited = DateTime.Now - waitStart;
 					// After 60 seconds of waiting, all tickets are dropped, releasing the queue for
 					// the other waiters and failing this caller.
-					if (UpTime1.TotalSeconds >= 60)
+					if (waited.TotalSeconds >= 60)
 					{
 						// deadlock:
 						lock (this)
@@ -45,7 +45,7 @@ namespace PrintShopServer.Threading
 						// in one at a time.
 						if (!m_tickets.Contains(ticket))
 							m_tickets.Enqueue(ticket);
-						waiting_in = ((Guid)m_tickets.Peek()) == ticket;
+						waiting_in = m_tickets.Peek() == ticket;
 					}
 				}
 			}
@@ -65,7 +65,7 @@ namespace PrintShopServer.Threading
 				{
 					// Removes the head only when it is the caller's ticket; a ticket dropped by a
 					// deadlock clear is no longer queued.
-					if (m_tickets.Count > 0 && (Guid)m_tickets.Peek() == ticket)
+					if (m_tickets.Count > 0 && m_tickets.Peek() == ticket)
 						m_tickets.Dequeue();
 				}
 				catch (Exception ex)
