@@ -943,10 +943,10 @@ namespace PrintShopServer.PrintShopMail
             try
             {
 
-                const int progressAvailable = 14;
+                const RenderType progressAvailable = RenderType.PDF | RenderType.Preflight | RenderType.Print;
 
                 // Do not generate any progress updates for uninteresting callbacks
-                if (((int)PsmRenderAction.RenderType & progressAvailable) == 0)
+                if ((PsmRenderAction.RenderType & progressAvailable) == 0)
                     return;
 
                 // Create a new busy timer with full TTL.
@@ -1012,10 +1012,10 @@ namespace PrintShopServer.PrintShopMail
             try
             {
 
-                const int progressAvailable = 14;
+                const RenderType progressAvailable = RenderType.PDF | RenderType.Preflight | RenderType.Print;
 
                 // Do not generate any progress updates for uninteresting callbacks
-                if (((int)PsmRenderAction.RenderType & progressAvailable) == 0)
+                if ((PsmRenderAction.RenderType & progressAvailable) == 0)
                     return;
 
                 // Get the effective progress settings

@@ -594,11 +594,11 @@ namespace PrintShopServer.PrintShopMail
 				this.versions = new XmlDocument();
 				if (PsmInstances.loadVersions)
 				{
-					PrintShopMail60.AutomatedPrintingClass y = new PrintShopMail60.AutomatedPrintingClass();
-					this.m_dongleID = y.DongleID;
-					this.m_documentSchemaVersion = y.DocumentSchemaVersion;
-					this.versions.LoadXml(y.Versions);
-					y = null;
+					PrintShopMail60.AutomatedPrintingClass automatedPrinting = new PrintShopMail60.AutomatedPrintingClass();
+					this.m_dongleID = automatedPrinting.DongleID;
+					this.m_documentSchemaVersion = automatedPrinting.DocumentSchemaVersion;
+					this.versions.LoadXml(automatedPrinting.Versions);
+					automatedPrinting = null;
 
 					GC.Collect();
 				}
@@ -635,13 +635,13 @@ namespace PrintShopServer.PrintShopMail
 			// Delete them in the main thread.
 			while (this.Count>0)
 			{
-				PsmInstance t = null;
+				PsmInstance remaining = null;
 				for (int i = 0; i < this.Count; i++)
 				{
-					t = this[i];
-					if (t != null) break;
+					remaining = this[i];
+					if (remaining != null) break;
 				}
-				if (t == null) break;
+				if (remaining == null) break;
 
 				// Always removes the first item; the loop above only checks that some non-null
 				// entry is left, so the loop ends once only nulls remain.
