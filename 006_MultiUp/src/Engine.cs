@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Media;
 using System.Text.RegularExpressions;
 using MultiUp.Markup;
 
@@ -28,7 +27,7 @@ namespace MultiUp
 	}
 
 	/// <summary>
-	/// Engine of the multiup algroithm
+	/// Engine of the multiup algorithm
 	/// </summary>
 	public static class Engine
 	{
@@ -70,7 +69,7 @@ namespace MultiUp
 		private static bool addPadding = false;
 
 		/// <summary>
-		/// If true, remove empty layouts form stack
+		/// If true, remove empty layouts from stack
 		/// </summary>
 		private static bool compressStack = true;
 
@@ -196,7 +195,7 @@ namespace MultiUp
 		}
 
 		/// <summary>
-		/// If true, remove empty layouts form stack
+		/// If true, remove empty layouts from stack
 		/// </summary>
 		public static bool CompressStack
 		{
@@ -539,7 +538,7 @@ namespace MultiUp
 		/// </summary>
 		/// <param name="pageNumber">Printing page number</param>
 		/// <param name="x">X-Position on page</param>
-		/// <param name="y">Y-Possition on page</param>
+		/// <param name="y">Y-Position on page</param>
 		/// <param name="layoutNo">(Output) Layout number</param>
 		/// <param name="recordNo">(Output) Record Number</param>
 		/// <param name="blank">(Output) Blank flag</param>
@@ -751,10 +750,10 @@ namespace MultiUp
 					if (alllayouts.Count % 2 != 0) { alllayouts.Add(new List<Layout>()); }
 
 					// fill with dummy commands
-					for (int i2 = 0; (i2 < alllayouts.Count); i2 += 2)
+					for (int i = 0; i < alllayouts.Count; i += 2)
 					{
-						List<Layout> set1 = alllayouts[i2];
-						List<Layout> set2 = alllayouts[i2 + 1];
+						List<Layout> set1 = alllayouts[i];
+						List<Layout> set2 = alllayouts[i + 1];
 						// The shorter side of a pair is filled with blanks of the other side's
 						// layout number so front and back copies match one for one.
 						while (set1.Count < set2.Count) { Layout l = new Layout(set2[0].Index); l.IsBlank = true; set1.Add(l); }
@@ -767,18 +766,18 @@ namespace MultiUp
 					// flatten list
 					for (int num = 0; ; num++)
 					{
-						bool x = false;
+						bool found = false;
 						for (int ls = 0; ls < alllayouts.Count; ++ls)
 						{
 							var ll = alllayouts[ls];
 							if (num < ll.Count)
 							{
-								x = true;
+								found = true;
 								copiesList.Add(ll[num]);
 								if (IsDuplex) { copiesList.Add(alllayouts[++ls][num]); }
 							}
 						}
-						if (!x) { break; }
+						if (!found) { break; }
 					}
 				}
 				else
@@ -843,7 +842,7 @@ namespace MultiUp
 			{
 				// Number of layout slots per record, halved in duplex because front and back share
 				// a slot. Example: 5 layouts in duplex gives 3.
-				int layouts2 = (int)Math.Ceiling((double)layouts.Count / (IsDuplex ? 2 : 1));
+				int layoutSlots = (int)Math.Ceiling((double)layouts.Count / (IsDuplex ? 2 : 1));
 
 				while (true)
 				{
@@ -852,18 +851,18 @@ namespace MultiUp
 					{
 						success1 = job.SheetCount % posPerPage == 0;
 						int numJobs = job.SheetCount / posPerPage;
-						success2 = ((numJobs % layouts2) != 0);
+						success2 = ((numJobs % layoutSlots) != 0);
 					}
 					else if (prio[0].Equals('X'))
 					{
 						success1 = job.SheetCount % horizontalRepetition == 0;
-						int numJobs = (int)Math.Ceiling((double)layouts2 / (double)horizontalRepetition);
+						int numJobs = (int)Math.Ceiling((double)layoutSlots / horizontalRepetition);
 						success2 = (((job.SheetCount / horizontalRepetition) % numJobs) != 0);
 					}
 					else if (prio[0].Equals('Y'))
 					{
 						success1 = job.SheetCount % verticalRepetition == 0;
-						int numJobs = (int)Math.Ceiling((double)layouts2 / (double)verticalRepetition);
+						int numJobs = (int)Math.Ceiling((double)layoutSlots / verticalRepetition);
 						success2 = (((job.SheetCount / verticalRepetition) % numJobs) != 0);
 					}
 					

@@ -307,7 +307,7 @@ namespace MultiUp.Markup
 
                 // Rounding removes floating noise before Ceiling, so that with 3 of 4 cells used
                 // on 8 sheets, 6.0000000001 does not become 7.
-                double ratio = Math.Round((double)occupiedCells / (double)totalCells, 12);
+                double ratio = Math.Round((double)occupiedCells / totalCells, 12);
 
                 // Sheets from this index on are removed and their contents refilled into free
                 // slots of the remaining sheets.
@@ -385,8 +385,7 @@ namespace MultiUp.Markup
         /// </summary>
         internal void Pad()
         {
-            Sheet s = CurrentSheet;
-            s.Pad();
+            CurrentSheet.Pad();
         }
     }
 }
