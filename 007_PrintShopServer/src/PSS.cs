@@ -135,7 +135,7 @@ namespace PrintShopServer
         }
 
         /// <summary>
-        /// Utility to cleanup temporary files on startup and shutodwn.
+        /// Utility to cleanup temporary files on startup and shutdown.
         /// </summary>
         private void cleanup()
         {
