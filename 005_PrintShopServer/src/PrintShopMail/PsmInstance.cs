@@ -735,8 +735,8 @@ namespace PrintShopServer.PrintShopMail
                     case RenderType.PDF:
                         
                         String pdfRenderedFilepath = null;
-                        String cropPDF_temp = threadPsmRenderAction.GetAttribute("preview");
-                        bool previewPDF = cropPDF_temp == string.Empty ? true : XmlConvert.ToBoolean(cropPDF_temp);
+                        String previewPDF_temp = threadPsmRenderAction.GetAttribute("preview");
+                        bool previewPDF = previewPDF_temp == string.Empty ? true : XmlConvert.ToBoolean(previewPDF_temp);
                         
                         String cropLayout_temp = threadPsmRenderAction.GetAttribute("crop_to_layout");
                         bool cropLayoutPDF = cropLayout_temp == string.Empty ? false : XmlConvert.ToBoolean(cropLayout_temp);
@@ -766,10 +766,10 @@ namespace PrintShopServer.PrintShopMail
                             {
                                 // Put in memory for transport:
                                 FileInfo previewFileInfo = new FileInfo(pdfRenderedFilepath);
-                                FileStream FS = previewFileInfo.OpenRead();
-                                result = new byte[FS.Length];
-                                FS.Read((byte[])result, 0, ((byte[])result).Length);
-                                FS.Close();
+                                FileStream fs = previewFileInfo.OpenRead();
+                                result = new byte[fs.Length];
+                                fs.Read((byte[])result, 0, ((byte[])result).Length);
+                                fs.Close();
                                 previewFileInfo.Delete();
                             }
                             else
@@ -802,8 +802,7 @@ namespace PrintShopServer.PrintShopMail
 
                         XmlElement preflightElement = preflightDocument.CreateElement("Preflight");
                         preflightElement.AppendChild(preflightWarnings);
-                        Result preflightResult = new PreflightRenderResult(preflightElement, m_automatedPrinting.LastPageCount, m_automatedPrinting.LastLayoutCount);
-                        result = preflightResult;
+                        result = new PreflightRenderResult(preflightElement, m_automatedPrinting.LastPageCount, m_automatedPrinting.LastLayoutCount);
                         break;
 
                     case RenderType.Print:
@@ -822,8 +821,7 @@ namespace PrintShopServer.PrintShopMail
                         // We are not printing, but storing to file and need psm 6.4 to work, but should work for 6.0 as well.
                         else
                         {
-                            string printedFilepath = "";
-                            printedFilepath = m_automatedPrinting.PrintToFile(threadPsmRenderAction.IndexFrom, threadPsmRenderAction.IndexTo);
+                            string printedFilepath = m_automatedPrinting.PrintToFile(threadPsmRenderAction.IndexFrom, threadPsmRenderAction.IndexTo);
 
                             // Store output, send a pdf to selected printer:
                             if (printedFilepath == null || printedFilepath == String.Empty)
@@ -1021,8 +1019,8 @@ namespace PrintShopServer.PrintShopMail
                 // Get the effective progress settings
                 // Approx the fraction m_added to that baseline
                 int leftOver = 100 - m_progress_baseline;
-                int roof = percentage * leftOver / 100;
-                int effectivePercentage = (roof + m_progress_baseline);
+                int scaledPercentage = percentage * leftOver / 100;
+                int effectivePercentage = (scaledPercentage + m_progress_baseline);
 
                 //We don't need any special progress text for now:
                 string note = string.Empty;

@@ -106,7 +106,7 @@ namespace PrintShopServer.PrintShopMail
 		public PsmInstance GetInstance(Guid clientID, string matchDocument)
 		{
 			int count = this.List.Count;
-			bool incWasPresent = false;
+			bool claimed = false;
 			PsmInstance instance = null;
 
 			Guid guid = this.m_lockManager_Queueing.Lock();
@@ -129,7 +129,7 @@ namespace PrintShopServer.PrintShopMail
 					createInstanceThread.Start();
 				}
 				this.InstancesStartingClaimedCount++;
-				incWasPresent = true;
+				claimed = true;
 			}
 			catch { }
 			this.m_lockManager_Instances.Unlock(guid);
@@ -170,7 +170,7 @@ namespace PrintShopServer.PrintShopMail
 
 			// The claim is released only if it was actually added, so the counter is never
 			// decremented without an increment.
-			if (incWasPresent)
+			if (claimed)
 			{
 				guid = this.m_lockManager_Instances.Lock();
 				try { this.InstancesStartingClaimedCount--; }
@@ -203,7 +203,7 @@ namespace PrintShopServer.PrintShopMail
 			{
 				PsmInstance instanceFreeWithOtherDocument = null;
 				PsmInstance instanceFreeWithNoDocument = null;
-				PsmInstance instanceFreeWithMatchingDocument_UnmodifyedSinceOpen = null;
+				PsmInstance instanceFreeWithMatchingDocument_UnmodifiedSinceOpen = null;
 				int freeCount = 0;
 				int count = 0;
 
@@ -225,8 +225,8 @@ namespace PrintShopServer.PrintShopMail
 									string instanceDoc = this[i].DocumentPath.ToLower().Replace("\\", "/").Trim();
 									if (instanceDoc != string.Empty && instanceDoc == matchDocument)
 									{
-										if (instanceFreeWithMatchingDocument_UnmodifyedSinceOpen == null ||
-											(instanceFreeWithMatchingDocument_UnmodifyedSinceOpen.Terminating && !this[i].Terminating))
+										if (instanceFreeWithMatchingDocument_UnmodifiedSinceOpen == null ||
+											(instanceFreeWithMatchingDocument_UnmodifiedSinceOpen.Terminating && !this[i].Terminating))
 										{
 											FileInfo fi = new FileInfo(instanceDoc);
 											// If the file is gone or its write time differs by a
@@ -241,7 +241,7 @@ namespace PrintShopServer.PrintShopMail
 											}
 											else
 											{
-												instanceFreeWithMatchingDocument_UnmodifyedSinceOpen = this[i];
+												instanceFreeWithMatchingDocument_UnmodifiedSinceOpen = this[i];
 											}
 											continue;
 										}
@@ -284,8 +284,8 @@ namespace PrintShopServer.PrintShopMail
 						}
 					}
 
-					if (instanceFreeWithMatchingDocument_UnmodifyedSinceOpen != null)
-						instance = instanceFreeWithMatchingDocument_UnmodifyedSinceOpen;
+					if (instanceFreeWithMatchingDocument_UnmodifiedSinceOpen != null)
+						instance = instanceFreeWithMatchingDocument_UnmodifiedSinceOpen;
 					else if (instanceFreeWithNoDocument != null)
 						instance = instanceFreeWithNoDocument;
 					else if (instanceFreeWithOtherDocument != null)

@@ -551,7 +551,6 @@ namespace PrintShopServer.PrintShopWeb
 				// an Uptime key has possibly been entered; update printers to PSW
 				updateStatus();
 
-				string sInstanceName = string.Empty;
 				int nActionTypeID = (int)m_allowedActionTypes;
 				uint nDongleID = m_psmInstances.DongleID;
 
@@ -972,13 +971,13 @@ namespace PrintShopServer.PrintShopWeb
 							// upload pdf preview
 							uploader.Progress += new global::PrintShopWeb.Runtime.Remoting.PswUploader.ProgressEventHandler(uploader_Progress);
 							uploader.Uploaded += new global::PrintShopWeb.Runtime.Remoting.PswUploader.UploadedEventHandler(uploader_Uploaded);
-							Thread ThreadedPuller = new Thread(uploader.UploadFileThreaded);
-							ThreadedPuller.Priority = ThreadPriority.BelowNormal;
+							Thread uploadThread = new Thread(uploader.UploadFileThreaded);
+							uploadThread.Priority = ThreadPriority.BelowNormal;
 							uploader.UploadFileThreaded_Prepare(
 								m_configuration.GetPrintShopWebURL() + CONSTANTS.CONST_PSCOM_FileUpload,
 								"preview.pdf",
 								abResultData);
-							ThreadedPuller.Start();
+							uploadThread.Start();
 							// The PDF upload runs on its own thread and finishWork is called from
 							// uploader_Uploaded instead of below, so returning here avoids
 							// finishing the job twice.
@@ -1287,7 +1286,7 @@ namespace PrintShopServer.PrintShopWeb
 				impatientActionService.Url = m_configuration.GetPrintShopWebURL() + m_configuration.PrintShopWebURL_ActionSoap;
 				impatientActionService.updateActionCompleted += new PrintShopWeb_Action.updateActionCompletedEventHandler(impatientActionService_updateActionCompleted);
 				// The empty string means no data is uploaded with this update.
-				impatientActionService.updateActionAsync(string.Empty, m_actionID, m_progress, 2);
+				impatientActionService.updateActionAsync(string.Empty, m_actionID, m_progress, (int)ActionStatus.Processing);
 			}
 			catch (Exception ex)
 			{

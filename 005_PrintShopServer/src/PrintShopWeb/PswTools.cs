@@ -99,24 +99,24 @@ namespace PrintShopServer.PrintShopWeb
 
                 new DirectoryInfo(tempfolder).Create();
 
-                string strFpath = url.Substring(url.LastIndexOf("/") + 1);
+                string fileName = url.Substring(url.LastIndexOf("/") + 1);
 
                 // Remove the .xml extension from .psm5.xml files.
-                if (strFpath.ToLower().EndsWith(".psm5.xml")) strFpath = strFpath.Substring(0, strFpath.Length - 4);
+                if (fileName.ToLower().EndsWith(".psm5.xml")) fileName = fileName.Substring(0, fileName.Length - 4);
 
-                string destFilename = tempfolder + strFpath;
+                string destFilename = tempfolder + fileName;
 
                 // CreateNew throws if the file already exists; the fresh GUID folder keeps that
                 // from happening.
                 FileStream destStream = new FileStream(destFilename, FileMode.CreateNew, FileAccess.Write);
 
-                Stream UploadStream = null;
+                Stream downloadStream = null;
                 WebResponse response;
 
                 try
                 {
                     response = request.GetResponse();
-                    UploadStream = response.GetResponseStream();
+                    downloadStream = response.GetResponseStream();
                 }
                 catch (Exception e)
                 {
@@ -128,16 +128,16 @@ namespace PrintShopServer.PrintShopWeb
 
                 try
                 {
-                    int currentByte = UploadStream.ReadByte();
+                    int currentByte = downloadStream.ReadByte();
                     while (currentByte != -1)
                     {
                         destStream.WriteByte((byte)currentByte);
-                        currentByte = UploadStream.ReadByte();
+                        currentByte = downloadStream.ReadByte();
                     }
                 }
                 finally
                 {
-                    UploadStream.Close();
+                    downloadStream.Close();
                     destStream.Close();
                 }
 

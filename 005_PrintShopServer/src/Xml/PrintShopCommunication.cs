@@ -104,7 +104,7 @@ namespace PrintShopServer.Xml
 			// the XMLSchema-instance namespace.
 			m_xmldoc.DocumentElement.SetAttribute("xsi:noNamespaceSchemaLocation",CONSTANTS.CONST_PSCOM_SCHEMAURI);
 
-			m_xmldoc.DocumentElement.SetAttribute("version","1.3");
+			m_xmldoc.DocumentElement.SetAttribute("version",CONSTANTS.CONST_PSCOM_VERSION);
 		}
 	}
 

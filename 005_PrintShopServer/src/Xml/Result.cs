@@ -12,11 +12,7 @@ namespace PrintShopServer.Xml
 		{
 			generic_failure = 0,
 			OK = 1,
-
-			/// <summary>
-			/// Same value as EventId.PSM_NoOutput.
-			/// </summary>
-			no_output = 7001
+			no_output = (int)Monitoring.EventId.PSM_NoOutput
 		}
 
 		protected XmlElement m_Result;

@@ -63,10 +63,10 @@ namespace PrintShopServer.Monitoring.Remoting
 		/// The message sink and url are not used; the object returned is always a new local
 		/// Monitor.
 		/// </summary>
-		public static Monitor CreateRemote(System.Runtime.Remoting.Channels.Ipc.IpcClientChannel clientChanel)
+		public static Monitor CreateRemote(System.Runtime.Remoting.Channels.Ipc.IpcClientChannel clientChannel)
 		{
 			string url;
-			object remoteObject = clientChanel.CreateMessageSink("ipc://localhost:9355/Monitor.rem", null, out url);
+			clientChannel.CreateMessageSink("ipc://localhost:9355/Monitor.rem", null, out url);
 			return new Monitor();
 		}
 	}
