@@ -100,7 +100,7 @@ namespace PsmLibrary.Runtime.Remoting
         {
             try
             {
-                templateService tempServ = get_templateService();
+                templateService tempServ = GetTemplateService();
 
                 if (tempServ == null) return null;
 

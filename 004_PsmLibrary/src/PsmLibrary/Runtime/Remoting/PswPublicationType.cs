@@ -129,7 +129,7 @@ namespace PsmLibrary.Runtime.Remoting
             try
             {
 
-                PrintShopWeb_Template.templateService ts = get_templateService();
+                PrintShopWeb_Template.templateService ts = GetTemplateService();
                 string result = ts.insertTemplate(username, password, templateLabel, ID, Engine);
                 System.Xml.XmlDocument document = new System.Xml.XmlDocument();
                 document.XmlResolver = null;

@@ -25,7 +25,7 @@ namespace PsmLibrary.Runtime.Remoting
             this.password = password;
         }
 
-        internal templateService get_templateService()
+        internal templateService GetTemplateService()
         {
             try
             {

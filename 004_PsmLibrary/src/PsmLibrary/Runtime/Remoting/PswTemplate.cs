@@ -130,7 +130,7 @@ namespace PsmLibrary.Runtime.Remoting
                 bRet = true;
                 if (bRet)
                 {
-                    templateService ts = get_templateService();
+                    templateService ts = GetTemplateService();
                     string s = null;
                     if (jsonParameterData.Length == 0)
                     {
@@ -205,7 +205,7 @@ namespace PsmLibrary.Runtime.Remoting
         {
             try
             {
-                templateService ts = get_templateService();
+                templateService ts = GetTemplateService();
                 string result = ts.deleteTemplate(username, password, ID.ToString());
                 XmlDocument document = new XmlDocument();
                 document.XmlResolver = null;
