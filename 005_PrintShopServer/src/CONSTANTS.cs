@@ -8,7 +8,7 @@ static class CONSTANTS
 	/// Dots in the version become underscores, so "1.3" gives "/soap_1_3".
 	/// </summary>
 	internal static string	CONST_PSCOM_SOAPPATH { get { return "/soap_" + CONST_PSCOM_VERSION.Replace(".", "_"); } }
-	internal static string	CONST_PSCOM_FileUpload { get { return "/soap_" + CONST_PSCOM_VERSION.Replace(".", "_") + "/functions/FAttachment.php"; } }
+	internal static string	CONST_PSCOM_FileUpload { get { return CONST_PSCOM_SOAPPATH + "/functions/FAttachment.php"; } }
 	/// <summary>
 	/// The version is embedded in the schema path, so changing CONST_PSCOM_VERSION also changes the
 	/// soap path, the upload path and this URI.
