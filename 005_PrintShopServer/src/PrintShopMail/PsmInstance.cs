@@ -30,6 +30,10 @@ namespace PrintShopServer.PrintShopMail
         private const int CONST_PROGRESS_START = 1;
         private const int CONST_PROGRESS_OPENED_TEMPLATE = 1;
         private const int CONST_PROGRESS_OPENED_DATABASE = 3;
+        /// <summary>
+        /// The render types whose progress callbacks are passed on.
+        /// </summary>
+        private const RenderType CONST_PROGRESS_RENDERTYPES = RenderType.PDF | RenderType.Preflight | RenderType.Print;
         #endregion
 
         #region PRIVATE_MEMBER_FIELDS
@@ -941,10 +945,8 @@ namespace PrintShopServer.PrintShopMail
             try
             {
 
-                const RenderType progressAvailable = RenderType.PDF | RenderType.Preflight | RenderType.Print;
-
                 // Do not generate any progress updates for uninteresting callbacks
-                if ((PsmRenderAction.RenderType & progressAvailable) == 0)
+                if ((PsmRenderAction.RenderType & CONST_PROGRESS_RENDERTYPES) == 0)
                     return;
 
                 // Create a new busy timer with full TTL.
@@ -1010,10 +1012,8 @@ namespace PrintShopServer.PrintShopMail
             try
             {
 
-                const RenderType progressAvailable = RenderType.PDF | RenderType.Preflight | RenderType.Print;
-
                 // Do not generate any progress updates for uninteresting callbacks
-                if ((PsmRenderAction.RenderType & progressAvailable) == 0)
+                if ((PsmRenderAction.RenderType & CONST_PROGRESS_RENDERTYPES) == 0)
                     return;
 
                 // Get the effective progress settings
